@@ -1,0 +1,1 @@
+namespace EvvoTix.Poc.Session.Update;
