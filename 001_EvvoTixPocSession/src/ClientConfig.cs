@@ -1,6 +1,5 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using EvvoTix.Poc.Core;
 
 namespace EvvoTix.Poc.Session;
 

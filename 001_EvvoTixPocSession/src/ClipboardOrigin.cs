@@ -1,5 +1,3 @@
-using EvvoTix.Poc.Clipboard;
-
 namespace EvvoTix.Poc.Session;
 
 /// <summary>Pure decision table for the mirror clipboard: which side's content may become the local offer.</summary>

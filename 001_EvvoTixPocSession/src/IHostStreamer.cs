@@ -1,5 +1,4 @@
 using System.Text.Json;
-using EvvoTix.Poc.Protocol;
 using EvvoTix.Poc.Session.Ice;
 
 namespace EvvoTix.Poc.Session;

@@ -172,8 +172,9 @@ public static class Tls
 }
 
 /// <summary>The peer certificate fingerprint does not match the expected one.</summary>
-public sealed class PinMismatchException : Exception
+public sealed class PinMismatchException(string expected, string seen, Exception inner)
+    : Exception($"Karşı tarafın parmak izi beklenen değil: beklenen {expected}, görülen {seen}", inner)
 {
-    public string Expected { get; }
-    public string Seen { get; }
+    public string Expected { get; } = expected;
+    public string Seen { get; } = seen;
 }

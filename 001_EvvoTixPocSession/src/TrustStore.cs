@@ -1,5 +1,4 @@
 using System.Text.Json;
-using EvvoTix.Poc.Core;
 
 namespace EvvoTix.Poc.Session;
 

@@ -4,7 +4,6 @@ using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading.Channels;
-using EvvoTix.Poc.Protocol;
 
 namespace EvvoTix.Poc.Session.Ice;
 

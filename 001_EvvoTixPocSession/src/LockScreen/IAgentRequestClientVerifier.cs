@@ -4,14 +4,13 @@ namespace EvvoTix.Poc.Session.LockScreen;
 
 /// <summary>
 /// Verifies a connection to the host's UAC <b>agent-request</b> endpoint.
-/// It yields BOTH the proven client id and the request token it authenticates.
+/// It yields the client's proven session id, or why the client was refused.
 /// </summary>
 public interface IAgentRequestClientVerifier
 {
     /// <summary>
-    /// Returns the authenticated client identity as ONE joint value: the proven
-    /// per-connection id and the request token authenticated for that
-    /// connection.
+    /// Returns the client's session id, read from the pipe handle, with a null
+    /// error; or -1 with the reason the client was refused.
     /// </summary>
-    (int ConnectionId, string? Token) Verify(NamedPipeServerStream server);
+    (int ClientSession, string? Error) Verify(NamedPipeServerStream server);
 }

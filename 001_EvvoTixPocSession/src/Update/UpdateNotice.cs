@@ -2,7 +2,6 @@ namespace EvvoTix.Poc.Session.Update;
 
 /// Arka plan denetiminin durum makinesi (KURAL 44.3, v1.0.2). Saf ve zaman
 /// sağlayıcıyla — test edilebilir; UI hiçbir şey bilmez.
-public enum UpdateNoticeAction { None, Prompt, WaitForIdle }
 
 public sealed class UpdateNotice(TimeProvider clock)
 {

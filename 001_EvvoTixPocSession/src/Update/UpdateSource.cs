@@ -38,7 +38,7 @@ public sealed class ServerUpdateSource : IUpdateSource
     public OfferInfo? LastOffer { get; private set; }
     public sealed record OfferInfo(OfferMode Mode, bool Critical, bool Maintenance, string Id);
 
-    public async Task<(byte[] Manifest, byte[] Signature)?> GetManifestAsync(CancellationToken ct)
+    public async Task<(byte[] ManifestJson, byte[] Signature)?> GetManifestAsync(CancellationToken ct)
     {
         var fs = await OpenAsync(new { type = UpdateProtocol.Type, action = "check",
             installed = Installed ?? "", userRequested = UserRequested }, ct).ConfigureAwait(false);

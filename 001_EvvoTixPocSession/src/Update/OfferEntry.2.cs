@@ -1,1 +1,0 @@
-namespace EvvoTix.Poc.Session.Update;
