@@ -75,7 +75,7 @@ sealed partial class ServerClient
     /// <summary>One message on one session's channel. The server FORWARDS it; nothing between
     /// the two clients reads it.</summary>
     public Task SendSignalAsync(string sessionId, IceSignal s, CancellationToken ct)
-        => _fs.WriteJsonAsync(new { type = "signal", session = sessionId, body = s.ToWire() }, ct);
+        => _fs.WriteJsonAsync(new { type = "signal", session = sessionId, data = s.ToWire() }, ct);
 
     /// <summary>The next reply routed by the reader, within 15 seconds; an <c>error</c> reply or
     /// one of another type throws.</summary>
@@ -116,20 +116,20 @@ sealed partial class ServerClient
         return reply.GetProperty("hosts").EnumerateArray().Select(h =>
         {
             var id = Json.Str(h, "id");
-            var name = Json.Str(h, "name");
+            var name = Json.Str(h, "display");
             var fingerprint = Json.Str(h, "fingerprint");
-            var computer = Json.Str(h, "computer");
+            var computer = Json.Str(h, "name");
             var alias = Json.Str(h, "alias");
             // An empty alias turns into null, so HostEntry.Secondary and callers have a single "no
             // alias" case.
             return new HostEntry(id, name, fingerprint, computer, alias is { Length: > 0 } ? alias : null,
-                Json.Bool(h, "login"));
+                Json.Bool(h, "console"));
         }).ToList();
     }
 
     public async Task<string> BindConsoleAsync(ConsoleBinding binding, CancellationToken ct)
         => Json.Str(await RequestAsync(new { type = "console-bind", binding = binding.ToJson() }, "console-bind-ok", ct)
-            .ConfigureAwait(false), "fingerprint");
+            .ConfigureAwait(false), "console");
 
     public Task SendPresenceAsync(string display, CancellationToken ct)
         => _fs.WriteJsonAsync(new { type = "presence", display }, ct);

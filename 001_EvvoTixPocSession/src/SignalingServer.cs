@@ -866,7 +866,7 @@ public sealed partial class SignalingServer : IAsyncDisposable
                 .ConfigureAwait(false);
             return;
         }
-        var outcome = EnrollRequests.Request(fp, Json.Str(msg, "name"), ip);
+        var outcome = EnrollRequests.Request(fp, Json.Str(msg, "computer"), ip);
         switch (outcome)
         {
             case EnrollRequests.Outcome.New:
@@ -1154,9 +1154,9 @@ public sealed partial class SignalingServer : IAsyncDisposable
             {
                 id = host.Device.Id,
                 name = CurrentOf(host.Device).Display,
-                consoleFingerprint = host.Device.Console!.ConsoleFingerprint,
-                fingerprint = host.Device.Fingerprint,
-                binding = host.Device.Console.ToJson(),
+                fingerprint = host.Device.Console!.ConsoleFingerprint,
+                deviceFingerprint = host.Device.Fingerprint,
+                console = host.Device.Console.ToJson(),
             }
             : new
             {
@@ -1166,7 +1166,7 @@ public sealed partial class SignalingServer : IAsyncDisposable
             };
         // The viewer is answered before the host is notified. If writing to the host fails, the
         // pending entries still exist and are cleared by the delayed removals below.
-        await fs.WriteJsonAsync(new { type = "session", session = sid, token = viewerToken, caps = host.Caps, host = hostInfo })
+        await fs.WriteJsonAsync(new { type = "session", session = sid, token = viewerToken, hostCaps = host.Caps, host = hostInfo })
             .ConfigureAwait(false);
         await host.Stream.WriteJsonAsync(new
         {
@@ -1174,13 +1174,13 @@ public sealed partial class SignalingServer : IAsyncDisposable
             session = sid,
             token = hostToken,
             control,
-            caps = viewerConn.Caps,
-            perms = new
+            viewerCaps = viewerConn.Caps,
+            permits = new
             {
                 control = (perm & AccessPerm.Control) != 0,
                 login = (perm & AccessPerm.Login) != 0,
                 files = (perm & AccessPerm.Files) != 0,
-                slave = _opt.AccessControl && Access.EntryFor(host.Device.Id).Role == AccessRole.Slave,
+                unattended = _opt.AccessControl && Access.EntryFor(host.Device.Id).Role == AccessRole.Slave,
             },
             viewer = new { id = viewer.Id, name = CurrentOf(viewer).Display, fingerprint = viewer.Fingerprint },
         }).ConfigureAwait(false);
@@ -1199,7 +1199,7 @@ public sealed partial class SignalingServer : IAsyncDisposable
         string? anonymousIp = null)
     {
         var pub = _updates.Current();
-        string op = Json.Str(msg, "op");
+        string op = Json.Str(msg, "action");
         // Anonymous callers never get a per-device offer. For them a published package counts as
         // offered, subject to the public rate limit below.
         var offer = pub != null && anonymousIp == null ? _updates.OfferFor(who) : null;
@@ -1268,7 +1268,7 @@ public sealed partial class SignalingServer : IAsyncDisposable
                         available = true,
                         version = pub.Manifest.Version,
                         manifest = Convert.ToBase64String(pub.ManifestBytes),
-                        manifestSig = Convert.ToBase64String(pub.ManifestSig),
+                        signature = Convert.ToBase64String(pub.ManifestSig),
                         mode = UpdatePush.ModeText(offer?.Mode ?? OfferMode.Offer),
                         critical = offer?.Critical ?? false,
                         maintenance,
@@ -1333,7 +1333,7 @@ public sealed partial class SignalingServer : IAsyncDisposable
                         size = file.Length,
                         offset,
                         sequence = pub.Manifest.Sequence,
-                        sig = Convert.ToBase64String(pub.SetupSig),
+                        packageSignature = Convert.ToBase64String(pub.SetupSig),
                     }, ct).ConfigureAwait(false);
                     _log.Event("update.sending", ("id", who), ("version", pub.Manifest.Version),
                         ("bytes", file.Length), ("offset", offset));
