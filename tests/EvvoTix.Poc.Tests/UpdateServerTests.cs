@@ -109,4 +109,37 @@ public class UpdateServerTests
         Assert.StartsWith(Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(installer)),
             await http.GetStringAsync("/beltaro/" + InstallerDownload.FileName + ".sha256"));
     }
+
+    [Fact]
+    public async Task The_web_host_name_gets_https_with_the_web_certificate_and_http_is_redirected()
+    {
+        using var key = System.Security.Cryptography.ECDsa.Create(System.Security.Cryptography.ECCurve.NamedCurves.nistP256);
+        using var cert = new System.Security.Cryptography.X509Certificates.CertificateRequest("CN=beltaro.test", key,
+            System.Security.Cryptography.HashAlgorithmName.SHA256).CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(1));
+        await using var h = new ServerHarness(new ServerOptions { HttpsCertificate = host => host == "beltaro.test" ? cert : null });
+        Directory.CreateDirectory(Path.Combine(h.DataDir, "installer"));
+        File.WriteAllText(Path.Combine(h.DataDir, "installer", "https-host.txt"), "beltaro.test\n");
+        Directory.CreateDirectory(Path.Combine(h.DataDir, "updates"));
+        File.WriteAllText(Path.Combine(h.DataDir, "updates", "public.json"), """{"enabled":true}""");
+
+        using var plain = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false }) { BaseAddress = new Uri($"http://{h.Address}") };
+        var moved = await plain.GetAsync("/");
+        Assert.Equal(System.Net.HttpStatusCode.MovedPermanently, moved.StatusCode);
+        Assert.Equal("https://beltaro.test/beltaro", moved.Headers.Location!.ToString());
+
+        using var tcp = new System.Net.Sockets.TcpClient();
+        await tcp.ConnectAsync("127.0.0.1", h.Server.Endpoint.Port);
+        await using var ssl = new System.Net.Security.SslStream(tcp.GetStream());
+        string? seen = null;
+        await ssl.AuthenticateAsClientAsync(new System.Net.Security.SslClientAuthenticationOptions
+        {
+            TargetHost = "beltaro.test",
+            RemoteCertificateValidationCallback = (_, c, _, _) => { seen = c?.Subject; return true; },
+        });
+        Assert.Equal("CN=beltaro.test", seen);
+        await ssl.WriteAsync("GET /beltaro HTTP/1.1\r\nHost: beltaro.test\r\n\r\n"u8.ToArray());
+        var reply = await new StreamReader(ssl).ReadToEndAsync();
+        Assert.StartsWith("HTTP/1.1 200 OK", reply);
+        Assert.Contains("Strict-Transport-Security", reply);
+    }
 }
