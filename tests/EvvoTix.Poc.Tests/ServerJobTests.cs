@@ -77,10 +77,13 @@ public class ServerJobTests
     [Fact]
     public async Task Control_connection_lists_hosts_sets_alias_and_reports_presence()
     {
-        await using var h = new ServerHarness(new ServerOptions { AdvertisedAddresses = ["192.0.2.10:3391"] });
+        await using var h = new ServerHarness(new ServerOptions { AdvertisedAddresses = ["192.0.2.10:3391"], StunPort = 0 });
         var (host, _, viewer, _) = await h.PairAsync();
         await using var _h = host; await using var _v = viewer;
         Assert.Contains("192.0.2.10:3391", viewer.Config.Addresses);
+        Assert.True(viewer.CanConnect);
+        Assert.Equal(h.Server.StunPort, viewer.StunPort);
+        Assert.Empty(viewer.ServerStun); // a loopback server offers no STUN to peers
 
         Assert.Equal("Ofis", await host.SetAliasAsync("  Ofis\u0007 ", default));
         var listed = Assert.Single(await viewer.ListHostsAsync(default));
@@ -91,6 +94,20 @@ public class ServerJobTests
         await host.SendPresenceAsync("remote", default);
         Assert.Null(await host.SetAliasAsync(null, default));
         Assert.Equal(2, h.Server.Status("t").Devices.Count(d => d.Online));
+    }
+
+    [Fact]
+    public async Task A_silent_server_is_dropped_by_the_heartbeat()
+    {
+        await using var h = new ServerHarness();
+        var (me, cfg) = await h.EnrollAsync("PC-01", "viewer");
+        var gone = new TaskCompletionSource<string>();
+        await using var c = await ServerClient.ConnectAsync(cfg, me, default,
+            heartbeat: (TimeSpan.FromMilliseconds(100), TimeSpan.FromMilliseconds(400)));
+        c.Disconnected += why => gone.TrySetResult(why);
+        h.Server.FreezeForTests = true;
+        Assert.Equal("0.4 sn yanıt yok", await Within(gone.Task));
+        await Assert.ThrowsAnyAsync<Exception>(() => c.ListHostsAsync(default));
     }
 
     [Fact]
