@@ -49,9 +49,10 @@ public sealed class UpdateClient
             _log?.Event("update.none");
             return (UpdateVerdict.UpToDate, null);
         }
+        long last = LastSequence;
         var (verdict, manifest) = UpdateVerifier.Check(got.Value.ManifestJson, got.Value.Signature, _keys,
-            _installed, Channel, LastSequence);
-        if (verdict is UpdateVerdict.Newer or UpdateVerdict.UpToDate && manifest!.Sequence > LastSequence)
+            _installed, Channel, last);
+        if (verdict is UpdateVerdict.Newer or UpdateVerdict.UpToDate && manifest!.Sequence > last)
         {
             Directory.CreateDirectory(_downloadDir);
             File.WriteAllText(Path.Combine(_downloadDir, SequenceFile), manifest.Sequence.ToString(CultureInfo.InvariantCulture));
