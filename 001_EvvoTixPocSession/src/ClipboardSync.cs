@@ -115,6 +115,50 @@ public static class ClipboardSync
             o = items.Select(i => new { k = i.Kind.ToString().ToLowerInvariant(), p = i.Path, n = i.Size }),
         });
 
+    /// <summary>
+    /// Manifestin okuyucusu. Gönderen güvenilmez: tür adı, yol ve boyut her satırda denetlenir;
+    /// red hâlinde Items null, Reason nedeni söyler.
+    /// </summary>
+    public static (int Id, List<Item>? Items, string? Reason) ParseManifest(ReadOnlySpan<byte> json)
+    {
+        try
+        {
+            var root = JsonSerializer.Deserialize<JsonElement>(json);
+            if (root.ValueKind != JsonValueKind.Object || !root.TryGetProperty("id", out var id)
+                || !id.TryGetInt32(out var n) || !root.TryGetProperty("o", out var o))
+                return (-1, null, "manifest alanları eksik");
+            var (items, why) = ParseItems(o, "k", "p", "n");
+            return (n, items, why);
+        }
+        catch (JsonException) { return (-1, null, "manifest okunamadı"); }
+    }
+
+    /// <summary>Manifest ve tembel anons satırları için ortak denetim; alan adları çağırandan gelir.</summary>
+    internal static (List<Item>? Items, string? Reason) ParseItems(JsonElement arr, string kind, string path, string size)
+    {
+        if (arr.ValueKind != JsonValueKind.Array) return (null, "öğe listesi yok");
+        if (arr.GetArrayLength() > MaxItems) return (null, $"en çok {MaxItems} dosya");
+        var list = new List<Item>();
+        long total = 0;
+        foreach (var e in arr.EnumerateArray())
+        {
+            if (e.ValueKind != JsonValueKind.Object) return (null, "geçersiz öğe");
+            var k = Enum.GetValues<Kind>().Where(x => x.ToString().ToLowerInvariant() == Json.Str(e, kind)).ToArray();
+            if (k.Length != 1 || !e.TryGetProperty(size, out var ne) || !ne.TryGetInt64(out var n) || n < 0)
+                return (null, "geçersiz öğe");
+            var rel = Json.Str(e, path);
+            bool onDisk = k[0] is Kind.File or Kind.Dir;
+            // Inline formats carry no path and at most MaxInlineBytes; files and folders need a
+            // safe relative path, and a folder has no size.
+            if (onDisk ? !SafeRelativePath(rel) : rel.Length != 0) return (null, "güvensiz dosya yolu");
+            if ((k[0] == Kind.Dir && n != 0) || (!onDisk && n > MaxInlineBytes)) return (null, "geçersiz boyut");
+            total += n;
+            if (total > MaxTotalBytes) return (null, "toplam 1 GB'tan büyük");
+            list.Add(new Item(k[0], rel, n));
+        }
+        return (list, null);
+    }
+
     public static byte[] CancelRequest() => JsonSerializer.SerializeToUtf8Bytes(new { cancel = true });
 
     public static bool IsCancelRequest(ReadOnlySpan<byte> json)

@@ -48,6 +48,31 @@ public static class LazyClipboardProtocol
             v = 2, op = "fetchfail", id, why = why.Length > 200 ? why[..200] : why,
         });
 
+    /// <summary>
+    /// v=2 mesajı ise true; bozuk bir v=2 mesajında <paramref name="message"/> null kalır.
+    /// Geçersiz öğeli anonsun Items'ı null, Why nedeni taşır. v=2 olmayan (clip1) gövde false.
+    /// </summary>
+    public static bool TryParse(ReadOnlySpan<byte> json, out Message? message)
+    {
+        message = null;
+        JsonElement m;
+        try { m = JsonSerializer.Deserialize<JsonElement>(json); }
+        catch (JsonException) { return false; }
+        if (m.ValueKind != JsonValueKind.Object || !m.TryGetProperty("v", out var v)
+            || !v.TryGetInt32(out var ver) || ver != 2) return false;
+        if (!m.TryGetProperty("id", out var idEl) || !idEl.TryGetInt32(out var id)
+            || Json.Str(m, "op") is not { Length: > 0 } op) return true;
+        List<ClipboardSync.Item>? items = null;
+        string? why = m.TryGetProperty("why", out var w) && w.ValueKind == JsonValueKind.String ? w.GetString() : null;
+        if (op == "announce")
+        {
+            if (!m.TryGetProperty("items", out var arr)) why = "öğe listesi yok";
+            else (items, why) = ClipboardSync.ParseItems(arr, "kind", "path", "size");
+        }
+        message = new Message(op, id, Json.Bool(m, "files"), why, items, Json.Bool(m, "sensitive"));
+        return true;
+    }
+
     public sealed record Message(
         string Op, int Id, bool Files, string? Why,
         List<ClipboardSync.Item>? Items, bool Sensitive);
@@ -114,7 +139,7 @@ public sealed partial class LazyClipboardLink : IDisposable
         }
 
         public bool HasFiles => Items.Any(i =>
-            i.Kind is ClipboardSync.Kind.File or ClipboardSync.Kind.Folder);
+            i.Kind is ClipboardSync.Kind.File or ClipboardSync.Kind.Dir);
 
         public byte[]? GetInline(ClipboardSync.Kind kind)
         {

@@ -467,6 +467,71 @@ public sealed class PeerChannel : IAsyncDisposable, IVideoSink
     private int _clipId; private CancellationTokenSource? _clipSend;
     private int _clipSendingFiles;
 
+    /// <summary>
+    /// Panoyu `clip1` ile gönderir: önce manifest, sonra her kalem için
+    /// <see cref="ClipboardSync.ChunkBytes"/>'lık `clipf` parçaları. Alan taraftaki
+    /// kurallar burada da geçer (<see cref="ClipboardAllowed"/>). Yeni bir gönderim
+    /// öncekini, karşının iptal isteği ya da <see cref="CancelClipboardTransfer"/>
+    /// bu gönderimi parça aralarında durdurur; o zaman false döner.
+    /// </summary>
+    public async Task<bool> SendClipboardAsync(ClipboardSync.Offer offer,
+        IProgress<(long Sent, long Total)>? progress, CancellationToken ct)
+    {
+        if (!ClipboardAllowed || offer.IsEmpty) return false;
+        var items = ClipboardSync.ItemsOf(offer);
+        int id = Interlocked.Increment(ref _clipId);
+        var mine = CancellationTokenSource.CreateLinkedTokenSource(ct, _cts.Token);
+        var old = Interlocked.Exchange(ref _clipSend, mine);
+        try { old?.Cancel(); } catch (ObjectDisposedException) { }
+        if (offer.HasFiles) Volatile.Write(ref _clipSendingFiles, 1);
+        long sent = 0, total = items.Sum(i => i.Size);
+        try
+        {
+            // Frames are written with the channel's own token: a frame cut in half would break
+            // the stream, so a cancel takes effect between chunks only.
+            await _fs.WriteAsync(FrameType.Clipboard, ClipboardSync.Manifest(id, items, offer.Sensitive),
+                _cts.Token).ConfigureAwait(false);
+            int firstFile = items.Count - offer.Files.Count;
+            var buf = new byte[ClipboardSync.ChunkBytes];
+            for (int k = 0; k < items.Count; k++)
+            {
+                if (items[k].Size == 0) continue;
+                using Stream src = items[k].Kind switch
+                {
+                    ClipboardSync.Kind.Text => new MemoryStream(ClipboardSync.Offer.Enc(offer.Text)),
+                    ClipboardSync.Kind.Rtf => new MemoryStream(ClipboardSync.Offer.Enc(offer.Rtf)),
+                    ClipboardSync.Kind.Html => new MemoryStream(ClipboardSync.Offer.Enc(offer.Html)),
+                    ClipboardSync.Kind.Png => new MemoryStream(offer.Png!),
+                    _ => new FileStream(offer.Files[k - firstFile].File!, FileMode.Open, FileAccess.Read,
+                        FileShare.ReadWrite | FileShare.Delete, ClipboardSync.ChunkBytes),
+                };
+                for (long left = items[k].Size; left > 0;)
+                {
+                    mine.Token.ThrowIfCancellationRequested();
+                    int n = await src.ReadAsync(buf.AsMemory(0, (int)Math.Min(buf.Length, left)), mine.Token).ConfigureAwait(false);
+                    if (n == 0) throw new IOException("dosya gönderilirken kısaldı: " + items[k].Path);
+                    await _fs.WriteAsync(FrameType.ClipboardData, ClipboardSync.ChunkHeader(id, k, buf.AsSpan(0, n)),
+                        _cts.Token).ConfigureAwait(false);
+                    left -= n; sent += n;
+                    progress?.Report((sent, total));
+                }
+            }
+            _log?.Event("clipboard.sent", ("items", items.Count), ("bytes", total));
+            return true;
+        }
+        catch (OperationCanceledException)
+        {
+            _log?.Event("clipboard.send_cancelled", ("sent", sent), ("bytes", total));
+            return false;
+        }
+        finally
+        {
+            if (Interlocked.CompareExchange(ref _clipSend, null, mine) == mine)
+                Volatile.Write(ref _clipSendingFiles, 0);
+            mine.Dispose();
+        }
+    }
+
     public void CancelClipboardTransfer()
     {
         var receiving = ClipboardIn?.FileTransferInProgress == true;

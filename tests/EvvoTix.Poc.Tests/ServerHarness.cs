@@ -69,3 +69,57 @@ public sealed class ServerHarness : IAsyncDisposable
         Dir.Dispose();
     }
 }
+
+/// <summary>A viewer and a host paired through the harness's server, joined by SessionTransport and
+/// PeerChannel as the apps join them: ticket, transport, TLS handshake, consent, run.</summary>
+public sealed class PeerPair : IAsyncDisposable
+{
+    public ServerHarness Server { get; } = new();
+    public ServerClient HostClient { get; private set; } = null!;
+    public ServerClient ViewerClient { get; private set; } = null!;
+    public PeerChannel Host { get; private set; } = null!;
+    public PeerChannel Viewer { get; private set; } = null!;
+    public SessionTransport.Result HostTransport { get; private set; } = null!;
+    public DeviceIdentity HostId { get; private set; } = null!;
+
+    public async Task<PeerPair> OpenAsync(bool grantControl = true, EvvoTix.Poc.Session.Ice.IceOptions? ice = null,
+        string[]? hostCaps = null, string? pin = null)
+    {
+        var p = this;
+        var (host, hostMe, viewer, viewerMe) = await p.Server.PairAsync(hostCaps);
+        (p.HostClient, p.ViewerClient, p.HostId) = (host, viewer, hostMe);
+        var incoming = new TaskCompletionSource<System.Text.Json.JsonElement>();
+        host.Incoming += m => incoming.TrySetResult(m);
+        var ticket = await viewer.RequestSessionAsync(host.DeviceId, control: true, default);
+        var hostSide = Task.Run(async () =>
+        {
+            var m = await incoming.Task;
+            var t = ServerClient.TicketFromIncoming(m);
+            p.HostTransport = await SessionTransport.HostAcceptAsync(host, hostMe, t, ice, p.Server.Log, default);
+            var ch = await PeerChannel.AcceptAsHostAsync(p.HostTransport.Stream, hostMe, "HOST", 1920, 1080, p.Server.Log, default);
+            ch.PeerHasClipboard = t.PeerSupports(ClipboardSync.Cap);
+            ch.PeerHasLazyClipboard = t.PeerSupports(LazyClipboardProtocol.Cap);
+            await ch.SendConsentAsync(true, grantControl && ServerClient.ServerPermits(m).Control && ch.PeerWantsControl, "onaylandı", default);
+            return ch;
+        });
+        var tr = await SessionTransport.ViewerOpenAsync(viewer, viewerMe, ticket, ice, p.Server.Log, default);
+        var v = await PeerChannel.ConnectAsViewerAsync(tr.Stream, viewerMe, "VIEW", true, pin ?? ticket.PeerFingerprintHint, p.Server.Log, default);
+        v.PeerHasClipboard = ticket.PeerSupports(ClipboardSync.Cap);
+        v.PeerHasLazyClipboard = ticket.PeerSupports(LazyClipboardProtocol.Cap);
+        await v.WaitConsentAsync(default);
+        p.Viewer = v;
+        p.Host = await hostSide.WaitAsync(TimeSpan.FromSeconds(30));
+        _ = p.Host.RunAsync();
+        _ = p.Viewer.RunAsync();
+        return p;
+    }
+
+    public async ValueTask DisposeAsync()
+    {
+        if (Viewer is not null) await Viewer.DisposeAsync();
+        if (Host is not null) await Host.DisposeAsync();
+        if (HostClient is not null) await HostClient.DisposeAsync();
+        if (ViewerClient is not null) await ViewerClient.DisposeAsync();
+        await Server.DisposeAsync();
+    }
+}
