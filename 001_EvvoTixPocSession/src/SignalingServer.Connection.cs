@@ -58,15 +58,16 @@ public sealed partial class SignalingServer
             lock (_gate)
             {
                 dev = _devices.FirstOrDefault(d => d.Fingerprint == fp && !d.Revoked);
-                if (dev == null && type == "hello")
+                // A bound console key says hello and joins relays as its host device.
+                if (dev == null && type is "hello" or "relay")
                     console = _devices.FirstOrDefault(d => !d.Revoked && d.Console != null
                         && Tls.FixedEquals(d.Console.ConsoleFingerprint, fp));
             }
             switch (type)
             {
-                case "relay" when dev != null:
+                case "relay" when dev != null || console != null:
                     authenticated = true;
-                    handedOff = await RelayAsync(fs, dev, msg, release).ConfigureAwait(false);
+                    handedOff = await RelayAsync(fs, dev ?? console!, msg, release).ConfigureAwait(false);
                     return;
                 case "update" when dev != null || _public.Enabled:
                     authenticated = dev != null;
