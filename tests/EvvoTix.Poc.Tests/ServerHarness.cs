@@ -85,39 +85,50 @@ public sealed class PeerPair : IAsyncDisposable
     public async Task<PeerPair> OpenAsync(bool grantControl = true, EvvoTix.Poc.Session.Ice.IceOptions? ice = null,
         string[]? hostCaps = null, string? pin = null)
     {
-        var p = this;
-        var (host, hostMe, viewer, viewerMe) = await p.Server.PairAsync(hostCaps);
-        (p.HostClient, p.ViewerClient, p.HostId) = (host, viewer, hostMe);
+        var (host, hostMe, viewer, viewerMe) = await Server.PairAsync(hostCaps);
+        (HostClient, ViewerClient, HostId) = (host, viewer, hostMe);
+        (Host, Viewer) = await SessionAsync(viewer, viewerMe, grantControl, ice, pin);
+        return this;
+    }
+
+    /// <summary>One more session from a viewer to this pair's host; both channels are running.</summary>
+    public async Task<(PeerChannel Host, PeerChannel Viewer)> SessionAsync(ServerClient viewer, DeviceIdentity viewerMe,
+        bool grantControl = true, EvvoTix.Poc.Session.Ice.IceOptions? ice = null, string? pin = null)
+    {
         var incoming = new TaskCompletionSource<System.Text.Json.JsonElement>();
-        host.Incoming += m => incoming.TrySetResult(m);
-        var ticket = await viewer.RequestSessionAsync(host.DeviceId, control: true, default);
+        Action<System.Text.Json.JsonElement> take = m => incoming.TrySetResult(m);
+        HostClient.Incoming += take;
+        var ticket = await viewer.RequestSessionAsync(HostClient.DeviceId, control: true, default);
         var hostSide = Task.Run(async () =>
         {
             var m = await incoming.Task;
+            HostClient.Incoming -= take;
             var t = ServerClient.TicketFromIncoming(m);
-            p.HostTransport = await SessionTransport.HostAcceptAsync(host, hostMe, t, ice, p.Server.Log, default);
-            var ch = await PeerChannel.AcceptAsHostAsync(p.HostTransport.Stream, hostMe, "HOST", 1920, 1080, p.Server.Log, default);
+            HostTransport = await SessionTransport.HostAcceptAsync(HostClient, HostId, t, ice, Server.Log, default);
+            var ch = await PeerChannel.AcceptAsHostAsync(HostTransport.Stream, HostId, "HOST", 1920, 1080, Server.Log, default);
             ch.PeerHasClipboard = t.PeerSupports(ClipboardSync.Cap);
             ch.PeerHasLazyClipboard = t.PeerSupports(LazyClipboardProtocol.Cap);
             await ch.SendConsentAsync(true, grantControl && ServerClient.ServerPermits(m).Control && ch.PeerWantsControl, "onaylandı", default);
             return ch;
         });
-        var tr = await SessionTransport.ViewerOpenAsync(viewer, viewerMe, ticket, ice, p.Server.Log, default);
-        var v = await PeerChannel.ConnectAsViewerAsync(tr.Stream, viewerMe, "VIEW", true, pin ?? ticket.PeerFingerprintHint, p.Server.Log, default);
+        var tr = await SessionTransport.ViewerOpenAsync(viewer, viewerMe, ticket, ice, Server.Log, default);
+        var v = await PeerChannel.ConnectAsViewerAsync(tr.Stream, viewerMe, "VIEW", true, pin ?? ticket.PeerFingerprintHint, Server.Log, default);
+        _channels.Add(v);
         v.PeerHasClipboard = ticket.PeerSupports(ClipboardSync.Cap);
         v.PeerHasLazyClipboard = ticket.PeerSupports(LazyClipboardProtocol.Cap);
         await v.WaitConsentAsync(default);
-        p.Viewer = v;
-        p.Host = await hostSide.WaitAsync(TimeSpan.FromSeconds(30));
-        _ = p.Host.RunAsync();
-        _ = p.Viewer.RunAsync();
-        return p;
+        var h = await hostSide.WaitAsync(TimeSpan.FromSeconds(30));
+        _channels.Add(h);
+        _ = h.RunAsync();
+        _ = v.RunAsync();
+        return (h, v);
     }
+
+    private readonly List<PeerChannel> _channels = [];
 
     public async ValueTask DisposeAsync()
     {
-        if (Viewer is not null) await Viewer.DisposeAsync();
-        if (Host is not null) await Host.DisposeAsync();
+        foreach (var ch in _channels) await ch.DisposeAsync();
         if (HostClient is not null) await HostClient.DisposeAsync();
         if (ViewerClient is not null) await ViewerClient.DisposeAsync();
         await Server.DisposeAsync();
