@@ -8,7 +8,7 @@ public class VideoTests
     /// <summary>The viewer as the app joins it: each video frame of the channel goes to the native viewer.</summary>
     sealed unsafe class NativeViewer : IDisposable
     {
-        private readonly nint _v;
+        private nint _v;
         public int Keyframes;
         public NativeViewer(PeerChannel ch)
         {
@@ -16,17 +16,24 @@ public class VideoTests
             Assert.Equal(Native.RD_OK, Native.ViewerStart(in o, out _v));
             ch.Video += (id, _, key, _, data) =>
             {
-                if (key) Interlocked.Increment(ref Keyframes);
-                fixed (byte* p = data.Span) Native.ViewerSubmit(_v, p, (uint)data.Length, id, key ? 1u : 0u);
+                lock (this)
+                {
+                    if (_v == 0) return;
+                    if (key) Keyframes++;
+                    fixed (byte* p = data.Span) Native.ViewerSubmit(_v, p, (uint)data.Length, id, key ? 1u : 0u);
+                }
             };
         }
         public ViewerStats Stats()
         {
             var s = new ViewerStats { StructSize = 88 };
-            Native.ViewerGetStats(_v, ref s);
+            lock (this) Native.ViewerGetStats(_v, ref s);
             return s;
         }
-        public void Dispose() => Native.ViewerStop(_v);
+        public void Dispose()
+        {
+            lock (this) { Native.ViewerStop(_v); _v = 0; }
+        }
     }
 
     /// <summary>The stand-in's own fault hook (stubs/rdpoc): 1 = captures lose access once, 2/3 = hardware busy on/off.</summary>
