@@ -74,7 +74,7 @@ public class ConsoleHostTests
         await using var _c = v;
         Assert.Equal((true, true), (consent.Granted, consent.Control));
         Assert.Equal(("GIRIS", 1024, 768), (v.PeerName, v.PeerScreenWidth, v.PeerScreenHeight));
-        Assert.Same(await Within(screen.Attached.Task), screen.Attached.Task.Result);
+        Assert.IsType<PeerChannel>(await Within(screen.Attached.Task));
         _ = v.RunAsync();
         Assert.True(await v.TrySendInputAsync(new InputEvent(InputKind.Key, Down: true, Value: 13), default));
         await Until(() => screen.Got.Count == 1);
