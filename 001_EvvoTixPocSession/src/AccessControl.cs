@@ -154,7 +154,7 @@ public sealed class AccessControl
         {
             if (source == target) return;
             var cur = m.TryGetValue(source, out var e) ? e : new AccessEntry(AccessRole.Slave, new Dictionary<string, AccessPerm>());
-            var targets = new Dictionary<string, AccessPerm>(cur.Targets, StringComparer.Ordinal);
+            var targets = cur.Targets.ToDictionary(t => t.Key, t => t.Value, StringComparer.Ordinal);
             // Canonical form: Control, Login or Files each imply View, and View implies See.
             // Control alone is stored as See|View|Control, for example.
             if ((perms & (AccessPerm.Control | AccessPerm.Login | AccessPerm.Files)) != 0) perms |= AccessPerm.View;

@@ -30,7 +30,7 @@ public static class MachineId
             System.Text.Encoding.UTF8.GetBytes(material));
         // Only the first 16 of 32 hash bytes are kept; base64url of 16 bytes is 22 characters,
         // inside MaxLength.
-        return Invite.Base64Url(full[..16]);
+        return Invite.Base64Url(full.AsSpan(0, 16).ToArray());
     }
 
     /// <summary>

@@ -82,7 +82,7 @@ public sealed class InstallerCore
         // Separates "server declined to offer" from a plain up-to-date answer so the caller can
         // show a different state.
         NotOffered = verdict == UpdateVerdict.UpToDate && source.LastUnavailable == "not-offered";
-        if (verdict != UpdateVerdict.Available || manifest == null) return (verdict, manifest, null);
+        if (verdict != UpdateVerdict.Newer || manifest == null) return (verdict, manifest, null);
         // The download is deferred into a delegate so the caller decides when to fetch and can
         // supply progress and cancellation.
         return (verdict, manifest, async (progress, token) =>
@@ -90,6 +90,39 @@ public sealed class InstallerCore
             var dir = await client.DownloadAsync(manifest, progress, token).ConfigureAwait(false);
             return new Result(manifest.Version, Path.Combine(dir, "setup.exe"));
         });
+    }
+
+    /// Bu bilgisayarın host kimliğiyle kayıt ister ve Server sahibi onaylayana, isteği reddedene ya da
+    /// Server istek almayı kapatana (kapalı, dolu) dek <see cref="PollInterval"/> aralığıyla yoklar.
+    /// Her turda onay kodu, Server'a ulaşılamadıysa nedeni de bildirilir. Onaylanınca host'un
+    /// ClientConfig'i kaydedilmiş olur; <see cref="NeedsEnrollment"/> false döner.
+    public async Task<(ServerClient.EnrollState State, string Detail)> EnrollWithApprovalAsync(
+        IProgress<(string Code, string Detail)> code, CancellationToken ct)
+    {
+        using var me = DeviceIdentity.LoadOrCreate("host");
+        var approval = ServerClient.EnrollmentCode(_config.ServerFingerprint, me.Fingerprint);
+        while (true)
+        {
+            string detail = "";
+            try
+            {
+                var (state, _, message) = await ServerClient.RequestEnrollmentAsync(
+                    _config.Addresses, _config.ServerFingerprint, me, ComputerName.Local, ct).ConfigureAwait(false);
+                _log?.Event("installer.enroll", ("state", state.ToString()));
+                if (state != ServerClient.EnrollState.Pending) return (state, message);
+            }
+            // A wrong Server identity (PinMismatchException) is not retried; only an unreachable
+            // Server is.
+            catch (Exception ex) when (ex is IOException or System.Net.Sockets.SocketException
+                or System.Security.Authentication.AuthenticationException
+                || (ex is OperationCanceledException && !ct.IsCancellationRequested))
+            {
+                detail = ex.Message;
+                _log?.Event("installer.enroll_retry", ("type", ex.GetType().Name));
+            }
+            code.Report((approval, detail));
+            await Task.Delay(PollInterval, ct).ConfigureAwait(false);
+        }
     }
 
     /// İndirilen kurulum paketini açık tutarak imzasını doğrular, ardından Setup'ı başlatıp

@@ -1,7 +1,7 @@
 using System.Drawing;
 using System.Security.Authentication;
 using EvvoTix.Poc.Session;
-using EvvoTix.Poc.Session.ServerClient;
+using static EvvoTix.Poc.Session.ServerClient;
 using EvvoTix.Poc.Session.Update;
 
 namespace EvvoTix.Poc.BeltaroInstaller;
@@ -144,14 +144,14 @@ internal sealed class InstallerForm : Form
                 try { enroll = await core.EnrollWithApprovalAsync(code, _cts.Token); }
                 finally { _waiting = false; }
                 _status.Height = 48;
-                // Every result but Approved ends the attempt with the button enabled again, so the
+                // Every result but Enrolled ends the attempt with the button enabled again, so the
                 // user can retry without restarting the program.
-                if (enroll.State != EnrollState.Approved)
+                if (enroll.State != EnrollState.Enrolled)
                 {
                     _status.Text = enroll.State switch
                     {
-                        EnrollState.Denied => T("Kayıt isteği Server'da reddedildi.", "The registration request was rejected."),
-                        EnrollState.Pending => T("Server'da çok fazla bekleyen istek var; sonra yeniden deneyin.", "Too many pending requests; try later."),
+                        EnrollState.Rejected => T("Kayıt isteği Server'da reddedildi.", "The registration request was rejected."),
+                        EnrollState.Full => T("Server'da çok fazla bekleyen istek var; sonra yeniden deneyin.", "Too many pending requests; try later."),
                         _ => enroll.Detail.Length > 0 ? enroll.Detail
                             : T("Server kayıt isteği kabul etmiyor.", "The Server is not accepting registration requests.")
                     };
@@ -169,7 +169,7 @@ internal sealed class InstallerForm : Form
             // "nothing published".
             if (download is null || m is null)
             {
-                _status.Text = verdict != UpdateVerdict.NoPackage
+                _status.Text = verdict != UpdateVerdict.UpToDate
                     ? T("Sürüm bilgisi reddedildi: ", "Version information rejected: ") + verdict.ToString()
                     : core.NotOffered
                         ? T("Server bu bilgisayara sürüm sunmadı. BELTARO Server Konsolu'nda bu cihaza \"Update Offer\" yapın ve yeniden deneyin.",
