@@ -10,7 +10,10 @@ public static partial class Win32Session
     private const uint PROCESS_QUERY_LIMITED_INFORMATION = 0x1000;
 
     /// <summary>Bu sürecin Windows oturumu (0 = hizmetler).</summary>
-    public static int CurrentSessionId => Process.GetCurrentProcess().SessionId;
+    public static int CurrentSessionId
+    {
+        get { using var self = Process.GetCurrentProcess(); return self.SessionId; }
+    }
 
     public static bool TryGetClientSessionId(SafePipeHandle pipe, out int sessionId)
     {
