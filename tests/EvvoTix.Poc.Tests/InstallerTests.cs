@@ -141,8 +141,9 @@ public class InstallerTests
         Assert.Equal(2, Directory.GetFiles(Path.Combine(h.DataDir, "reports", hostCfg.DeviceId)).Length);
         foreach (var (name, _, _) in logs) File.Delete(Path.Combine(DiagReports.SetupLogDir(), name));
 
-        // A setup file changed after the download is not started.
-        File.WriteAllBytes(r.SetupPath, [.. setup, 0]);
+        // A package whose signature is not from a trusted key is not started.
+        using (var other = System.Security.Cryptography.ECDsa.Create(System.Security.Cryptography.ECCurve.NamedCurves.nistP256))
+            File.WriteAllText(Path.Combine(Path.GetDirectoryName(r.SetupPath)!, "setup.sig"), Convert.ToBase64String(TestRelease.Sign(setup, other)));
         var refused = await Assert.ThrowsAsync<InvalidDataException>(() => core.RunSetupAsync(m!, r.SetupPath, default));
         Assert.StartsWith("paket doğrulanamadı", refused.Message);
         core.Cleanup();
