@@ -20,20 +20,16 @@ public sealed class CngKey : IDisposable
 
     internal ECDsa Key { get; }
 
-    private static string FileOf(string keyName, bool machine) => Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create),
-        "evvotix-cng", machine ? "machine" : "user", keyName + ".pem");
-
     public static bool Exists(string keyName, CngProvider provider) => Exists(keyName, provider, CngKeyOpenOptions.None);
 
     public static bool Exists(string keyName, CngProvider provider, CngKeyOpenOptions options) =>
-        File.Exists(FileOf(keyName, options.HasFlag(CngKeyOpenOptions.MachineKey)));
+        File.Exists(CngKeyFiles.Of(keyName, options.HasFlag(CngKeyOpenOptions.MachineKey)));
 
     public static CngKey Open(string keyName, CngProvider provider) => Open(keyName, provider, CngKeyOpenOptions.None);
 
     public static CngKey Open(string keyName, CngProvider provider, CngKeyOpenOptions options)
     {
-        var path = FileOf(keyName, options.HasFlag(CngKeyOpenOptions.MachineKey));
+        var path = CngKeyFiles.Of(keyName, options.HasFlag(CngKeyOpenOptions.MachineKey));
         if (!File.Exists(path)) throw new CryptographicException("Anahtar yok: " + keyName);
         var key = ECDsa.Create();
         key.ImportFromPem(File.ReadAllText(path));
@@ -44,7 +40,7 @@ public sealed class CngKey : IDisposable
     {
         if (algorithm != CngAlgorithm.ECDsaP256 || keyName is null)
             throw new NotSupportedException("Yalnız adlı ECDsaP256 anahtarları");
-        var path = FileOf(keyName, creationParameters?.KeyCreationOptions.HasFlag(CngKeyCreationOptions.MachineKey) == true);
+        var path = CngKeyFiles.Of(keyName, creationParameters?.KeyCreationOptions.HasFlag(CngKeyCreationOptions.MachineKey) == true);
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
         var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
         // CreateNew: an existing key is never overwritten, as with CNG.

@@ -95,20 +95,16 @@ public sealed class CngKey : IDisposable
 
     internal ECPrivateKeyParameters Key { get; }
 
-    private static string FileOf(string keyName, bool machine) => Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create),
-        "evvotix-cng", machine ? "machine" : "user", keyName + ".pem");
-
     public static bool Exists(string keyName, CngProvider provider) => Exists(keyName, provider, CngKeyOpenOptions.None);
 
     public static bool Exists(string keyName, CngProvider provider, CngKeyOpenOptions options) =>
-        File.Exists(FileOf(keyName, (options & CngKeyOpenOptions.MachineKey) != 0));
+        File.Exists(CngKeyFiles.Of(keyName, (options & CngKeyOpenOptions.MachineKey) != 0));
 
     public static CngKey Open(string keyName, CngProvider provider) => Open(keyName, provider, CngKeyOpenOptions.None);
 
     public static CngKey Open(string keyName, CngProvider provider, CngKeyOpenOptions options)
     {
-        var path = FileOf(keyName, (options & CngKeyOpenOptions.MachineKey) != 0);
+        var path = CngKeyFiles.Of(keyName, (options & CngKeyOpenOptions.MachineKey) != 0);
         if (!File.Exists(path)) throw new CryptographicException("Anahtar yok: " + keyName);
         var pem = File.ReadAllText(path);
         var body = pem.Substring(pem.IndexOf('\n') + 1, pem.LastIndexOf("-----END", StringComparison.Ordinal) - pem.IndexOf('\n') - 1);
@@ -119,7 +115,7 @@ public sealed class CngKey : IDisposable
     {
         if (algorithm != CngAlgorithm.ECDsaP256 || keyName is null)
             throw new NotSupportedException("Yalnız adlı ECDsaP256 anahtarları");
-        var path = FileOf(keyName, (creationParameters?.KeyCreationOptions & CngKeyCreationOptions.MachineKey) != 0);
+        var path = CngKeyFiles.Of(keyName, (creationParameters?.KeyCreationOptions & CngKeyCreationOptions.MachineKey) != 0);
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
         var gen = new ECKeyPairGenerator();
         gen.Init(new ECKeyGenerationParameters(SecObjectIdentifiers.SecP256r1, new SecureRandom()));
