@@ -21,7 +21,7 @@ public static class ConnectionQuality
         // Silence is checked first: after 4 s without a reply the level is Lost regardless of RTT.
         // For example, 4500 ms is shown as "4 sn".
         if (sinceLastReplyMs >= LostAfterMs)
-            return new QualityVerdict(QualityLevel.Lost, $"{sinceLastReplyMs / 1000:0} sn yanıt yok");
+            return new QualityVerdict(QualityLevel.Lost, $"{Math.Floor(sinceLastReplyMs / 1000):0} sn yanıt yok");
 
         // Negative counters are clamped to zero so that one bad value cannot cancel the other
         // side's drops.

@@ -9,7 +9,7 @@ public class HelperTests
     public void Connection_quality_grades_silence_latency_and_drops()
     {
         Assert.Equal(QualityLevel.Lost, ConnectionQuality.Evaluate(10, 4200, 0, 0).Level);
-        Assert.Equal("4 sn yanıt yok", ConnectionQuality.Evaluate(10, 4200, 0, 0).Reason);
+        Assert.Equal("4 sn yanıt yok", ConnectionQuality.Evaluate(10, 4500, 0, 0).Reason);
         Assert.Equal(QualityLevel.Poor, ConnectionQuality.Evaluate(300, 0, 0, 0).Level);
         Assert.Equal(QualityLevel.Poor, ConnectionQuality.Evaluate(10, 0, 10, 5).Level);
         Assert.Equal(new QualityVerdict(QualityLevel.Fair, "kare kaybı (1)"), ConnectionQuality.Evaluate(10, 0, 1, -50));

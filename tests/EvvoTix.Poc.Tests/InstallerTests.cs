@@ -105,15 +105,17 @@ public class InstallerTests
 
         var (verdict, _, download) = await core.CheckAsync(default);
         Assert.Equal((UpdateVerdict.UpToDate, false, true), (verdict, core.NotOffered, download is null)); // nothing published
-        var setup = File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "setup", "setup.exe"));
-        TestRelease.Folder(Path.Combine(h.DataDir, "updates", "current"), "1.4.0", 140, setup);
+        var setupPath = Path.Combine(AppContext.BaseDirectory, "setup", "setup.exe");
+        var setup = File.ReadAllBytes(setupPath);
+        var version = System.Diagnostics.FileVersionInfo.GetVersionInfo(setupPath).ProductVersion!; // published as it was built
+        TestRelease.Folder(Path.Combine(h.DataDir, "updates", "current"), version, 140, setup);
         (verdict, var m, download) = await core.CheckAsync(default); // the user asked: no offer needed
 
         Assert.Equal(UpdateVerdict.Newer, verdict);
 
         var progress = new List<double>();
         var r = await download!(new Reports<double>(progress.Add), default);
-        Assert.Equal("1.4.0", r.Version);
+        Assert.Equal(version, r.Version);
         Assert.Equal(setup, File.ReadAllBytes(r.SetupPath));
         Assert.Equal(1.0, progress.Last());
 
@@ -136,9 +138,17 @@ public class InstallerTests
             Environment.SetEnvironmentVariable("BELTARO_SETUP_EXIT", null);
         }
         var logs = DiagReports.Pending(DiagReports.SetupLogDir(), since);
-        Assert.Equal(["Sonuç: kuruldu", "Sonuç: geri alındı (çıkış 5)"], logs.Select(l => l.Text.Split("\r\n")[3]));
         Assert.Equal(2, await InstallerCore.SendSetupLogsAsync(since, null!, default));
         Assert.Equal(2, Directory.GetFiles(Path.Combine(h.DataDir, "reports", hostCfg.DeviceId)).Length);
+        // The Server reads each sent Setup log into the device's history and the security log, after it answers.
+        var auditPath = Path.Combine(h.DataDir, "updates", "security.jsonl");
+        for (int i = 0; i < 100 && !(File.Exists(auditPath) && File.ReadAllText(auditPath).Contains("update.rolled_back")); i++) await Task.Delay(50);
+        Assert.Contains("\"ev\":\"update.rolled_back\"", File.ReadAllText(auditPath));
+        var history = File.ReadAllLines(Path.Combine(h.DataDir, "updates", "history", hostCfg.DeviceId + ".jsonl"))
+            .Select(l => System.Text.Json.JsonDocument.Parse(l).RootElement)
+            .Where(e => e.GetProperty("kind").GetString() == "setup")
+            .Select(e => (e.GetProperty("detail").GetString(), e.GetProperty("version").GetString()));
+        Assert.Equal([("kuruldu", version), ("geri alındı", version)], history);
         foreach (var (name, _, _) in logs) File.Delete(Path.Combine(DiagReports.SetupLogDir(), name));
 
         // A package whose signature is not from a trusted key is not started.
