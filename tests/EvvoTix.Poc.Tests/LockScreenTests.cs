@@ -40,6 +40,28 @@ public class LockScreenTests
         await host.WriteAsync(LockMsg.Start, LockPipeProtocol.Start(4000, true), default);
         var start = await agent.ReadAsync(default);
         Assert.Equal((LockMsg.Start, (4000u, true)), (start!.Value.Type, LockPipeProtocol.ParseStart(start.Value.Payload)));
+        await host.WriteAsync(LockMsg.Display, BitConverter.GetBytes(1), default); // routed display 1
+        var display = await agent.ReadAsync(default);
+        Assert.Equal((LockMsg.Display, 1), (display!.Value.Type, BitConverter.ToInt32(display.Value.Payload)));
+    }
+
+    [Fact]
+    public async Task A_dead_hosts_pipe_is_made_again_but_a_live_one_stays_first()
+    {
+        var name = NewPipeName();
+        var socket = Path.Combine(Path.GetTempPath(), "CoreFxPipe_" + name);
+        // A process that holds the pipe, listening, then is killed and leaves its file behind.
+        using var other = Process.Start(new ProcessStartInfo("python3", ["-c",
+            $"import socket,time; s=socket.socket(socket.AF_UNIX); s.bind('{socket}'); s.listen(); print(); time.sleep(30)"])
+            { RedirectStandardOutput = true })!;
+        await other.StandardOutput.ReadLineAsync();
+        Assert.Throws<UnauthorizedAccessException>(() => LockPipeSecurity.CreateServer(name, LockPipeSecurity.SystemOnly()));
+        other.Kill();
+        await other.WaitForExitAsync();
+        Assert.True(File.Exists(socket));
+        var (server, client) = await ConnectAsync(name);
+        server.Dispose();
+        client.Dispose();
     }
 
     [Fact]

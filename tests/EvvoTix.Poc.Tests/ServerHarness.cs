@@ -34,7 +34,8 @@ public sealed class ServerHarness : IAsyncDisposable
 
     public DeviceIdentity NewIdentity(string role, string name)
     {
-        var id = DeviceIdentity.LoadOrCreate(role, Dir.Sub("id-" + name));
+        // A console key is the service's machine key, as ConsoleHost runs on it.
+        var id = role == "console" ? DeviceIdentity.LoadOrCreateMachine(Dir.Sub("id-" + name)) : DeviceIdentity.LoadOrCreate(role, Dir.Sub("id-" + name));
         _devices.Add((id, Dir.Sub("id-" + name)));
         return id;
     }
@@ -63,7 +64,11 @@ public sealed class ServerHarness : IAsyncDisposable
     public async ValueTask DisposeAsync()
     {
         await Server.DisposeAsync();
-        foreach (var (id, dir) in _devices) { DeviceIdentity.Delete(id.Role, dir); id.Dispose(); }
+        foreach (var (id, dir) in _devices)
+        {
+            if (id.Role == "console") DeviceIdentity.DeleteMachine(dir); else DeviceIdentity.Delete(id.Role, dir);
+            id.Dispose();
+        }
         DeviceIdentity.Delete("server", Dir.Sub("server-id"));
         Identity.Dispose();
         Dir.Dispose();

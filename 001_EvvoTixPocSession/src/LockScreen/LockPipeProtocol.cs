@@ -33,13 +33,13 @@ public static class LockPipeProtocol
             case LockMsg.Video:
             case LockMsg.Status:
             case LockMsg.Desktop:
-            case LockMsg.Display:
                 return sender == LockRole.Agent;
             case LockMsg.Start:
             case LockMsg.Stop:
             case LockMsg.Keyframe:
             case LockMsg.Input:
             case LockMsg.ElevatedInput:
+            case LockMsg.Display:
                 return sender == LockRole.Host;
             case LockMsg.Bye:
                 return true;
