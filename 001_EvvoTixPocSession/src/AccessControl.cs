@@ -64,11 +64,13 @@ public sealed class AccessControl
                 var fi = new FileInfo(_path);
                 if (!fi.Exists)
                 {
-                    // The return value is true only when entries are actually discarded; a missing
-                    // file with an already empty policy counts as unchanged.
+                    // The return value is true, and Version moves on, only when entries are
+                    // actually discarded; a missing file with an already empty policy counts as
+                    // unchanged.
                     var hadFile = _entries.Count > 0;
                     _entries = new(StringComparer.Ordinal);
                     _loadedStamp = DateTime.MinValue; _loadedLength = -1;
+                    if (hadFile) Interlocked.Increment(ref _version);
                     return hadFile;
                 }
                 stamp = fi.LastWriteTimeUtc;

@@ -45,8 +45,10 @@ public sealed class DeviceIdentity : IDisposable
             return null;
 
         // Opened without MachineKey, so this reads only user-store keys, never the machine key
-        // made by LoadOrCreateMachine.
-        var key = new ECDsaCng(CngKey.Open(keyName, CngProvider.MicrosoftSoftwareKeyStorageProvider));
+        // made by LoadOrCreateMachine. The wrapper holds its own handle, so the opened one is
+        // released.
+        using var opened = CngKey.Open(keyName, CngProvider.MicrosoftSoftwareKeyStorageProvider);
+        var key = new ECDsaCng(opened);
         using var pub = X509CertificateLoader.LoadCertificate(File.ReadAllBytes(certPath));
         using var check = pub.GetECDsaPublicKey();
         // The public key in the certificate must match the CNG key byte for byte; a certificate
@@ -144,36 +146,47 @@ public sealed class DeviceIdentity : IDisposable
             if (File.Exists(certPath)) File.Delete(certPath);
         }
 
+        // The wrapper holds its own handle, so the opened or created one is released.
         var ecdsa = new ECDsaCng(key);
-        X509Certificate2 pub;
-        // A certificate already on disk is trusted to match the key; unlike LoadExisting, no
-        // comparison is made here.
-        if (File.Exists(certPath))
+        key.Dispose();
+        try
         {
-            pub = X509CertificateLoader.LoadCertificate(File.ReadAllBytes(certPath));
+            X509Certificate2 pub;
+            // A certificate already on disk is trusted to match the key; unlike LoadExisting, no
+            // comparison is made here.
+            if (File.Exists(certPath))
+            {
+                pub = X509CertificateLoader.LoadCertificate(File.ReadAllBytes(certPath));
+            }
+            else
+            {
+                var req = new CertificateRequest(
+                    $"CN=EvvoTix PoC {role} (deneysel)",
+                    ecdsa, HashAlgorithmName.SHA256);
+                req.CertificateExtensions.Add(new X509KeyUsageExtension(
+                    X509KeyUsageFlags.DigitalSignature, critical: true));
+                req.CertificateExtensions.Add(new X509EnhancedKeyUsageExtension(
+                    new OidCollection { new("1.3.6.1.5.5.7.3.1"), new("1.3.6.1.5.5.7.3.2") }, false));
+
+                // Valid from one day back, to tolerate clock skew, for five years.
+                using var created = req.CreateSelfSigned(
+                    DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddYears(5));
+                File.WriteAllBytes(certPath, created.Export(X509ContentType.Cert));
+                // Reloaded from the DER bytes so the object carries no private key before
+                // CopyWithPrivateKey attaches ecdsa.
+                pub = X509CertificateLoader.LoadCertificate(created.Export(X509ContentType.Cert));
+            }
+
+            var withKey = pub.CopyWithPrivateKey(ecdsa);
+            pub.Dispose();
+            return new DeviceIdentity(withKey, ecdsa, role);
         }
-        else
+        catch
         {
-            var req = new CertificateRequest(
-                $"CN=EvvoTix PoC {role} (deneysel)",
-                ecdsa, HashAlgorithmName.SHA256);
-            req.CertificateExtensions.Add(new X509KeyUsageExtension(
-                X509KeyUsageFlags.DigitalSignature, critical: true));
-            req.CertificateExtensions.Add(new X509EnhancedKeyUsageExtension(
-                new OidCollection { new("1.3.6.1.5.5.7.3.1"), new("1.3.6.1.5.5.7.3.2") }, false));
-
-            // Valid from one day back, to tolerate clock skew, for five years.
-            using var created = req.CreateSelfSigned(
-                DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddYears(5));
-            File.WriteAllBytes(certPath, created.Export(X509ContentType.Cert));
-            // Reloaded from the DER bytes so the object carries no private key before
-            // CopyWithPrivateKey attaches ecdsa.
-            pub = X509CertificateLoader.LoadCertificate(created.Export(X509ContentType.Cert));
+            // No DeviceIdentity will own the wrapper.
+            ecdsa.Dispose();
+            throw;
         }
-
-        var withKey = pub.CopyWithPrivateKey(ecdsa);
-        pub.Dispose();
-        return new DeviceIdentity(withKey, ecdsa, role);
     }
 
     /// <summary>

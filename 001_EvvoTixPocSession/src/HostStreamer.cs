@@ -179,15 +179,17 @@ public sealed class HostStreamer : IHostStreamer, IDisposable
                 if (r == -6)
                 {
                     // No new compositor frame. Drain the encoder and re-encode a frame that was
-                    // skipped earlier, as long as fewer than three frames are in flight.
+                    // skipped earlier, as long as fewer than three frames are in flight and the
+                    // frame interval has passed.
                     if (enc != 0)
                     {
                         DrainEncoder(enc, buf, ref frameId);
-                        if (reencodeDue && Volatile.Read(in _inFlight) < 3)
+                        if (reencodeDue && Volatile.Read(in _inFlight) < 3 && Clock.NowUs() - _lastEncodeUs >= _minFrameUs)
                         {
                             // Same snapshot rule as the normal encode path: only the flag value
                             // that was actually sent as a keyframe is cleared.
                             bool keyframe = _forceKey;
+                            _lastEncodeUs = Clock.NowUs();
                             if (Native.EncoderEncode(enc, (ulong)Clock.NowUs(), keyframe ? 1u : 0u) == 0)
                             {
                                 reencodeDue = false;

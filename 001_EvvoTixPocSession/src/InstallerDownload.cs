@@ -236,6 +236,8 @@ public sealed class InstallerDownload
         var q = map.GetOrAdd(ip, _ => new Queue<DateTimeOffset>());
         lock (q)
         {
+            // A queue that the cleanup below removed meanwhile is not counted; the map's own is.
+            if (!map.TryGetValue(ip, out var current) || current != q) return TryAcquire(map, max, ip);
             while (q.Count > 0 && now - q.Peek() >= Window) q.Dequeue();
             if (q.Count >= max) return false;
             q.Enqueue(now);
@@ -245,7 +247,7 @@ public sealed class InstallerDownload
         if (map.Count > 10000)
             foreach (var kv in map)
                 lock (kv.Value)
-                    if (kv.Value.Count == 0 || now - kv.Value.Peek() >= Window) map.TryRemove(kv.Key, out _);
+                    if (kv.Value.Count == 0 || now - kv.Value.Last() >= Window) map.TryRemove(kv.Key, out _);
         return true;
     }
 

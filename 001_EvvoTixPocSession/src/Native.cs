@@ -170,6 +170,11 @@ public static partial class Native
         {
             return "rdpoc.dll bulunamadı (uygulama klasöründe olmalı).";
         }
+        catch (Exception e) when (e is EntryPointNotFoundException or BadImageFormatException)
+        {
+            // Sürüm girişi olmayan eski ya da başka mimariye ait DLL.
+            return $"rdpoc.dll sürümü uyumsuz; en az 0.{RequiredMinor} gerekir.";
+        }
     }
 
     /// <summary>rd_get_last_error: önce boyut sorulur, sonra aynı boyutta

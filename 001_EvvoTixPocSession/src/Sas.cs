@@ -1,3 +1,4 @@
+using System.Buffers.Binary;
 using System.Globalization;
 using System.Security.Cryptography;
 using System.Text;
@@ -12,7 +13,7 @@ namespace EvvoTix.Poc.Session;
 ///
 /// Method: both fingerprints are uppercase hex, so ordinal comparison is total and
 /// gives one canonical order without folding. SHA-256 over a domain-separation tag
-/// plus the two fingerprints in that order; the top 24 bits reduced mod 10^8 and
+/// plus the two fingerprints in that order; the top 64 bits reduced mod 10^8 and
 /// printed as eight digits. The pair is keyed by canonical order rather than role,
 /// so both ends compute the same value. The digits are grouped 4+4 so they can be
 /// read aloud in halves.
@@ -28,8 +29,8 @@ public static class Sas
         // fingerprintB, which holds the same text.
         string second = ReferenceEquals(first, fingerprintA) ? fingerprintB : fingerprintA;
         byte[] digest = SHA256.HashData(Encoding.ASCII.GetBytes("EvvoTix-SAS-v1|" + first + "|" + second));
-        // The top 24 bits of the digest, zero-padded to eight digits.
-        uint n = (uint)(digest[0] << 16 | digest[1] << 8 | digest[2]) % 100_000_000;
+        // The top 64 bits of the digest reduced mod 10^8, zero-padded to eight digits.
+        ulong n = BinaryPrimitives.ReadUInt64BigEndian(digest) % 100_000_000;
         string digits = n.ToString("D8", CultureInfo.InvariantCulture);
         // Splitting into 4+4 gives, for example, "0123 4567".
         return digits[..4] + " " + digits[4..];

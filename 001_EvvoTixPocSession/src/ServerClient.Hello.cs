@@ -19,14 +19,24 @@ sealed partial class ServerClient
         machineId ??= MachineId.For(cfg.ServerFingerprint);
         var computer = ComputerName.Sanitize(ReportedComputerName);
         var twinCat = ReportTwinCat;
-        // Optional fields are left out, not sent empty, so the Hello has four shapes.
-        await (computer.Length > 0 && twinCat
-            ? fs.WriteJsonAsync(new { type = "hello", id = machineId, caps, computer, twinCat }, ct)
-            : computer.Length > 0 ? fs.WriteJsonAsync(new { type = "hello", id = machineId, caps, computer }, ct)
-            : twinCat ? fs.WriteJsonAsync(new { type = "hello", id = machineId, caps, twinCat }, ct)
-            : fs.WriteJsonAsync(new { type = "hello", id = machineId, caps }, ct)).ConfigureAwait(false);
-        var welcome = await fs.ReadJsonAsync(ct).ConfigureAwait(false)
-            ?? throw new IOException("Server bağlantıyı kapattı.");
+        JsonElement welcome;
+        try
+        {
+            // Optional fields are left out, not sent empty, so the Hello has four shapes.
+            await (computer.Length > 0 && twinCat
+                ? fs.WriteJsonAsync(new { type = "hello", id = machineId, caps, computer, twinCat }, ct)
+                : computer.Length > 0 ? fs.WriteJsonAsync(new { type = "hello", id = machineId, caps, computer }, ct)
+                : twinCat ? fs.WriteJsonAsync(new { type = "hello", id = machineId, caps, twinCat }, ct)
+                : fs.WriteJsonAsync(new { type = "hello", id = machineId, caps }, ct)).ConfigureAwait(false);
+            welcome = await fs.ReadJsonAsync(ct).ConfigureAwait(false)
+                ?? throw new IOException("Server bağlantıyı kapattı.");
+        }
+        catch
+        {
+            // No ServerClient will own the stream, so it is closed here too.
+            await fs.DisposeAsync().ConfigureAwait(false);
+            throw;
+        }
         // Anything but welcome means this device is not accepted; the stream is closed before the
         // throw.
         if (Json.Str(welcome, "type") != "welcome")

@@ -213,18 +213,27 @@ sealed partial class ServerClient
         var (ssl, _) = await OpenAsync(Ordered(cfg.Addresses, cfg.ServerFingerprint, via), cfg.ServerFingerprint, me, ct)
             .ConfigureAwait(false);
         var fs = new FrameStream(ssl);
-        await fs.WriteJsonAsync(new { type = "relay", session = t.SessionId, token = t.Token }, ct)
-            .ConfigureAwait(false);
-        using var wait = CancellationTokenSource.CreateLinkedTokenSource(ct);
-        // 65 s: the reply comes only once the peer's side joins the relay, which can take far
-        // longer than a request reply.
-        wait.CancelAfter(TimeSpan.FromSeconds(65));
-        var reply = await fs.ReadJsonAsync(wait.Token).ConfigureAwait(false)
-            ?? throw new IOException("Aktarma kapandı.");
+        JsonElement reply;
+        try
+        {
+            await fs.WriteJsonAsync(new { type = "relay", session = t.SessionId, token = t.Token }, ct)
+                .ConfigureAwait(false);
+            using var wait = CancellationTokenSource.CreateLinkedTokenSource(ct);
+            // 65 s: the reply comes only once the peer's side joins the relay, which can take far
+            // longer than a request reply.
+            wait.CancelAfter(TimeSpan.FromSeconds(65));
+            reply = await fs.ReadJsonAsync(wait.Token).ConfigureAwait(false)
+                ?? throw new IOException("Aktarma kapandı.");
+        }
+        catch
+        {
+            // A failed write, a timeout or a closed relay: the stream is disposed here too.
+            await ssl.DisposeAsync().ConfigureAwait(false);
+            throw;
+        }
         if (Json.Str(reply, "type") != "relay-ok")
         {
-            // Refused: the stream is disposed here. It is also left undisposed on a timeout or
-            // closed relay.
+            // Refused: the stream is disposed here.
             await ssl.DisposeAsync().ConfigureAwait(false);
             throw new InvalidOperationException("Aktarma kurulamadı: " + Json.Str(reply, "message"));
         }

@@ -80,6 +80,12 @@ public static class SessionTransport
             {
                 reason = "doğrudan bağlantı hatası: " + ex.Message;
             }
+            catch (OperationCanceledException) when (link is not null)
+            {
+                // Cancelled by the caller: no stream comes of the link, so it is released here.
+                await link.DisposeAsync().ConfigureAwait(false);
+                throw;
+            }
             finally
             {
                 // The signal pump and the per-session signal subscription are torn down on every
@@ -164,6 +170,12 @@ public static class SessionTransport
             catch (Exception ex) when (ex is IOException or InvalidOperationException)
             {
                 reason = "doğrudan bağlantı hatası: " + ex.Message;
+            }
+            catch (OperationCanceledException) when (link is not null)
+            {
+                // Cancelled by the caller: no stream comes of the link, so it is released here.
+                await link.DisposeAsync().ConfigureAwait(false);
+                throw;
             }
             finally
             {

@@ -479,8 +479,9 @@ public sealed partial class SignalingServer : IAsyncDisposable
     {
         lock (_gate)
         {
-            // Matches id or exact name without reloading from disk. With duplicate names the first
-            // match is revoked.
+            // Matches id or exact name after reloading from disk, so the save keeps devices another
+            // process added. With duplicate names the first match is revoked.
+            ReloadDevicesLocked();
             int i = _devices.FindIndex(d => d.Id == nameOrId || d.Name == nameOrId);
             if (i < 0) return false;
             _devices[i] = _devices[i] with { Revoked = true };
@@ -488,6 +489,7 @@ public sealed partial class SignalingServer : IAsyncDisposable
             // canlıdaki bağlantıyı da kapat — kilit anında etkili olsun
             if (_online.TryRemove(_devices[i].Id, out var on)) on.Stream.DisposeAsync().AsTask();
             if (_console.TryRemove(_devices[i].Id, out var cn)) cn.Stream.DisposeAsync().AsTask();
+            if (_viewers.TryRemove(_devices[i].Id, out var vw)) vw.Stream.DisposeAsync().AsTask();
         }
         _log.Event("device.revoked", ("id", nameOrId));
         return true;

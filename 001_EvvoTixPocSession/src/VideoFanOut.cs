@@ -113,9 +113,13 @@ public sealed class VideoFanOut : IVideoSink
         var anyGap = false;
         lock (_gate)
         {
-            // Closed sinks are pruned on every frame. Their Sent and Skipped counts go with them,
-            // and StatsFor then returns (0, 0).
-            _members.RemoveAll(m => m.Sink.IsClosed);
+            // Closed sinks are pruned, and unsubscribed, on every frame. Their Sent and Skipped
+            // counts go with them, and StatsFor then returns (0, 0).
+            foreach (var gone in _members.Where(m => m.Sink.IsClosed).ToList())
+            {
+                _members.Remove(gone);
+                gone.Sink.KeyframeRequested -= OnMemberKeyframeRequested;
+            }
             foreach (var m in _members)
             {
                 // The member is still sending the previous frame. It skips this one and must then

@@ -149,13 +149,13 @@ public sealed class InstallerCore
     /// Belirtilen andan sonraki bekleyen kurulum günlüklerini sunucuya gönderir; gönderilen sayıyı döndürür.
     public static async Task<int> SendSetupLogsAsync(DateTime since, DiagLog log, CancellationToken ct)
     {
+        int n = 0;
         try
         {
             var cfg = ClientConfig.Load("host");
             using var me = DeviceIdentity.LoadExisting("host");
             if (cfg == null || me == null) return 0;
             var src = new ServerUpdateSource(cfg, me) { UserRequested = true };
-            int n = 0;
             // Each report gets its own 20-second limit linked to the caller's token, so one
             // stalled send cannot hold the rest.
             foreach (var (fileName, text, _) in DiagReports.Pending(DiagReports.SetupLogDir(), since))
@@ -175,9 +175,9 @@ public sealed class InstallerCore
             or System.Security.Cryptography.CryptographicException
             or OperationCanceledException or PinMismatchException)
         {
-            // Gönderilemedi; nedenin bilinmesi için hata tipi kaydedilir.
+            // Gönderilemedi; nedenin bilinmesi için hata tipi kaydedilir. O ana dek gönderilenler sayılır.
             log?.Event("installer.report_failed", ("type", ex.GetType().Name));
-            return 0;
+            return n;
         }
     }
 

@@ -40,6 +40,12 @@ public class AccessControlTests
         Assert.Equal([A], all.Keys);
         Assert.Equal([B], all[A].Targets.Keys);
 
+        // Deleting the file revokes everything, and Version moves on so watchers see it.
+        var loaded = acl.Version;
+        File.Delete(acl.FilePath);
+        Assert.Equal(AccessPerm.None, acl.Effective(A, B));
+        Assert.True(acl.Version > loaded);
+
         File.WriteAllText(acl.FilePath, "{ broken");
         Assert.Equal(AccessPerm.None, acl.Effective(A, B));
     }

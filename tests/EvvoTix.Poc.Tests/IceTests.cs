@@ -51,6 +51,27 @@ public class IceTests
     }
 
     [Fact]
+    public async Task Cancelling_either_side_while_it_waits_for_the_direct_channel_releases_its_link()
+    {
+        var links = (System.Collections.ICollection)typeof(IceLink)
+            .GetField("s_pcs", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!.GetValue(null)!;
+        int before = links.Count;
+        await using var h = new ServerHarness();
+        var (host, hostMe, viewer, viewerMe) = await h.PairAsync();
+        await using var _h = host; await using var _v = viewer;
+        var incoming = new TaskCompletionSource<System.Text.Json.JsonElement>();
+        host.Incoming += m => incoming.TrySetResult(m);
+        // No candidate leaves either side, so both wait until they are cancelled.
+        var ice = new IceOptions { ConnectTimeout = TimeSpan.FromMinutes(1), CandidateFilter = _ => false };
+        var ticket = await viewer.RequestSessionAsync(host.DeviceId, control: true, default);
+        using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(2));
+        var hostSide = SessionTransport.HostAcceptAsync(host, hostMe, ServerClient.TicketFromIncoming(await incoming.Task), ice, h.Log, cts.Token);
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => SessionTransport.ViewerOpenAsync(viewer, viewerMe, ticket, ice, h.Log, cts.Token));
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => hostSide);
+        Assert.Equal(before, links.Count);
+    }
+
+    [Fact]
     public async Task The_servers_stun_port_answers_a_binding_request_with_the_mapped_address()
     {
         await using var h = new ServerHarness(new ServerOptions { StunPort = 0 });

@@ -5,6 +5,12 @@ using EvvoTix.Poc.Session;
 
 namespace EvvoTix.Poc.Tests;
 
+/// <summary>The invite test reads back this machine's one host config, which every enrolment in the other
+/// classes rewrites, so these tests run alone.</summary>
+[CollectionDefinition("Host config", DisableParallelization = true)]
+public class HostConfigCollection;
+
+[Collection("Host config")]
 public class ServerJobTests
 {
     static async Task<T> Within<T>(Task<T> t) => await t.WaitAsync(TimeSpan.FromSeconds(20));
@@ -25,6 +31,20 @@ public class ServerJobTests
         }
         Assert.True(h.Server.Revoke("PC-01"));
         await Assert.ThrowsAsync<UnauthorizedAccessException>(() => ServerClient.ConnectAsync(cfg, me, default));
+
+        // A connected viewer is cut off on revocation, and a device another process wrote to
+        // devices.json meanwhile stays recorded.
+        var (viewerMe, viewerCfg) = await h.EnrollAsync("VIEW-01", "viewer");
+        await using var viewer = await ServerClient.ConnectAsync(viewerCfg, viewerMe, default);
+        var cut = new TaskCompletionSource<string>();
+        viewer.Disconnected += r => cut.TrySetResult(r);
+        var devices = Path.Combine(h.DataDir, "devices.json");
+        var list = JsonSerializer.Deserialize<List<SignalingServer.Device>>(File.ReadAllText(devices), Json.Options)!;
+        list.Add(new("0123456789abcdef", "PC-99", "host", new string('9', 64), DateTimeOffset.UtcNow, false));
+        File.WriteAllText(devices, JsonSerializer.Serialize(list, Json.Options));
+        Assert.True(h.Server.Revoke("VIEW-01"));
+        await Within(cut.Task);
+        Assert.Contains(h.Server.Devices, d => d.Name == "PC-99");
 
         var used = h.Server.CreateInvite("PC-02", "host", h.Address, TimeSpan.FromMinutes(5));
         await ServerClient.EnrollAsync(used, h.NewIdentity("host", "PC-02"), default);
@@ -55,6 +75,8 @@ public class ServerJobTests
         var item = Assert.Single(h.Server.EnrollRequests.Pending());
         Assert.Equal("PC-09", item.Name);
         Assert.Equal(ServerClient.EnrollmentCode(h.Server.Fingerprint, me.Fingerprint), item.Code(h.Server.Fingerprint));
+        // The code spans all eight digits, not only codes that begin with 0 or 1.
+        Assert.Contains(Enumerable.Range(0, 20), i => ServerClient.EnrollmentCode(h.Server.Fingerprint, $"{i:X64}")[0] > '1');
 
         // The owner approves: the request leaves the queue and the device is recorded in devices.json.
         Assert.NotNull(h.Server.EnrollRequests.Take(item.Code(h.Server.Fingerprint)));
