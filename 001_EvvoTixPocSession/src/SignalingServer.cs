@@ -453,11 +453,11 @@ public sealed partial class SignalingServer : IAsyncDisposable
         {
             ReloadDevicesLocked();
             // Purge accepts only the exact id and requires the device to be retired or revoked and
-            // connected neither normally nor via console.
+            // connected neither normally, as a viewer nor via console.
             int i = _devices.FindIndex(d => d.Id == id);
             if (i < 0) result = "bulunamadı";
             else if (!_devices[i].Retired && !_devices[i].Revoked) result = "etkin";
-            else if (_online.ContainsKey(id) || _console.ContainsKey(id)) result = "bağlı";
+            else if (_online.ContainsKey(id) || _viewers.ContainsKey(id) || _console.ContainsKey(id)) result = "bağlı";
             else
             {
                 purged = _devices[i];

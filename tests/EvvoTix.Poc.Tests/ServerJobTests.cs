@@ -42,9 +42,12 @@ public class ServerJobTests
         var list = JsonSerializer.Deserialize<List<SignalingServer.Device>>(File.ReadAllText(devices), Json.Options)!;
         list.Add(new("0123456789abcdef", "PC-99", "host", new string('9', 64), DateTimeOffset.UtcNow, false));
         File.WriteAllText(devices, JsonSerializer.Serialize(list, Json.Options));
+        Assert.True(h.Server.SetRetired("VIEW-01", true));
+        Assert.Equal("bağlı", h.Server.Purge(viewerCfg.DeviceId));
         Assert.True(h.Server.Revoke("VIEW-01"));
         await Within(cut.Task);
         Assert.Contains(h.Server.Devices, d => d.Name == "PC-99");
+        Assert.Equal("silindi", h.Server.Purge(viewerCfg.DeviceId));
 
         var used = h.Server.CreateInvite("PC-02", "host", h.Address, TimeSpan.FromMinutes(5));
         await ServerClient.EnrollAsync(used, h.NewIdentity("host", "PC-02"), default);
