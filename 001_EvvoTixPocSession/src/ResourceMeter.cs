@@ -5,7 +5,7 @@ namespace EvvoTix.Poc.Session;
 
 /// <summary>
 /// Measures this process's CPU and GPU use — the measurement that settles whether
-/// the codec belongs in this process or needs the kernel (RUST_PORT_PLAN.md §7).
+/// the codec belongs in this process or needs the kernel.
 ///
 /// CPU is the process's own time and is always available. GPU comes from the
 /// Windows "GPU Engine" performance counters, one series per engine per process,

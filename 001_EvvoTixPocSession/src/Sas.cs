@@ -6,7 +6,7 @@ using System.Text;
 namespace EvvoTix.Poc.Session;
 
 /// <summary>
-/// The eight-digit verification value the user reads out — RUST_PORT_PLAN.md §3.5.
+/// The eight-digit verification value the user reads out.
 ///
 /// It binds the controller's OBSERVED fingerprint to this host's OBSERVED one, so an
 /// attacker who relays traffic cannot make both ends display the same number.

@@ -2,7 +2,7 @@ namespace EvvoTix.Poc.Session;
 
 /// <summary>
 /// The rule for whether a freshly observed certificate fingerprint is trusted before
-/// any password is sent — RUST_PORT_PLAN.md §3.6.
+/// any password is sent.
 ///
 /// A password is a bearer token: whoever receives it is the host, so it must not be
 /// sent to whatever certificate happens to answer.

@@ -3,7 +3,7 @@ using System.Text.Json;
 
 namespace EvvoTix.Poc.Session.Update;
 
-/// Güncelleme manifesti + paket doğrulama (KURAL 12). İmza/SHA uyuşmazlığı =
+/// Güncelleme manifesti + paket doğrulama. İmza/SHA uyuşmazlığı =
 /// kurulum YOK; aynı/eski sürüm veya REPLAY = kurulum YOK.
 public sealed record UpdateManifest(
     string Product, string Channel, string Version, long Sequence,

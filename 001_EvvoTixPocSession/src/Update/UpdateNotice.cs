@@ -1,6 +1,6 @@
 namespace EvvoTix.Poc.Session.Update;
 
-/// Arka plan denetiminin durum makinesi (KURAL 44.3, v1.0.2). Saf ve zaman
+/// Arka plan denetiminin durum makinesi. Saf ve zaman
 /// sağlayıcıyla — test edilebilir; UI hiçbir şey bilmez.
 
 public sealed class UpdateNotice(TimeProvider clock)

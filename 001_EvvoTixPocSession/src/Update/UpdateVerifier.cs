@@ -39,7 +39,7 @@ public static class UpdateVerifier
         return false;
     }
 
-    /// KURAL 12: kurulum yapılan sürüm monoton artmak ZORUNDA. Eşit veya
+    /// Kurulum yapılan sürüm monoton artmak ZORUNDA. Eşit veya
     /// eski sürüm = kurulmaz.
     public static UpdateVerdict Evaluate(UpdateManifest m, string installedVersion,
         string channel, long lastSeenSequence)
