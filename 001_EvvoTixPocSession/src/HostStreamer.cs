@@ -148,7 +148,7 @@ public sealed class HostStreamer : IHostStreamer, IDisposable
                     // Cleared before the pipeline is applied, so a toggle that lands during the
                     // call is picked up on the next pass rather than lost.
                     Volatile.Write(ref _cursorDirty, false);
-                    Native.CaptureSetPipeline(cap, 4u | (ShowCursor ? 32u : 0u));
+                    Native.CaptureSetPipeline(cap, Native.PipeNoCpuWait | (ShowCursor ? Native.PipeCursor : 0u));
                     _forceKey = true; // a new pipeline is a discontinuity — resync with an IDR
                 }
                 FrameInfo fi = new() { StructSize = (uint)Unsafe.SizeOf<FrameInfo>() };
@@ -166,7 +166,7 @@ public sealed class HostStreamer : IHostStreamer, IDisposable
                     }
                     // While suspended, idle and error-free polls do nothing. Clearing reencodeDue
                     // stops a stale skipped frame from being resent after resume.
-                    if (r == 0 || r == -6) { reencodeDue = false; continue; }
+                    if (r == Native.RD_OK || r == Native.RD_E_TIMEOUT) { reencodeDue = false; continue; }
                 }
                 else if (pausedLogged)
                 {
@@ -176,7 +176,7 @@ public sealed class HostStreamer : IHostStreamer, IDisposable
                     _forceKey = true;
                     _log.Event("capture.unsuspended");
                 }
-                if (r == -6)
+                if (r == Native.RD_E_TIMEOUT)
                 {
                     // No new compositor frame. Drain the encoder and re-encode a frame that was
                     // skipped earlier, as long as fewer than three frames are in flight and the
@@ -200,7 +200,7 @@ public sealed class HostStreamer : IHostStreamer, IDisposable
                         }
                     }
                 }
-                else if (r == -3 || r == -4 || r == -7)
+                else if (IsTransient(r))
                 {
                     // The input desktop changed under the duplication (UAC dialog, lock screen, or the
                     // default desktop switching to a per-thread one): recreate duplication + encoder, which
@@ -265,7 +265,7 @@ public sealed class HostStreamer : IHostStreamer, IDisposable
                     // A hardware encoder that is busy for at least 30 % of the last frames (counted only
                     // once 60 results are known, so a single glitch cannot trip it) is replaced by a
                     // software one.
-                    bool busy = er == -6;
+                    bool busy = er == Native.RD_E_TIMEOUT;
                     fallbackQueue.Enqueue(busy);
                     // The busy history is a sliding window of at most the last 120 encode results.
                     if (fallbackQueue.Count > 120) fallbackQueue.Dequeue();
@@ -299,7 +299,7 @@ public sealed class HostStreamer : IHostStreamer, IDisposable
                     reencodeDue = false;
                     // On this result the encoder is dropped. The next captured frame recreates it
                     // with a forced keyframe.
-                    if (er == -2) { Native.EncoderDestroy(enc); enc = 0; }
+                    if (er == Native.RD_E_UNSUPPORTED) { Native.EncoderDestroy(enc); enc = 0; }
                     else if (er != 0) throw new InvalidOperationException("Kodlama hatası: " + Native.LastError());
                     else { if (key) _forceKey = false; DrainEncoder(enc, buf, ref frameId); }
                 }
@@ -397,7 +397,7 @@ public sealed class HostStreamer : IHostStreamer, IDisposable
             throw new InvalidOperationException("Ekran yakalanamıyor: " + Native.LastError());
         if (waitingLogged)
             _log.Event("capture.resumed", ("thread", InputDesktop.ThreadDesktopName() ?? "?"), ("input", InputDesktop.InputDesktopName()));
-        uint pipeline = 4u | (ShowCursor ? 32u : 0u);
+        uint pipeline = Native.PipeNoCpuWait | (ShowCursor ? Native.PipeCursor : 0u);
         Native.CaptureSetPipeline(cap, pipeline);
         _log.Event("capture.started", ("display", target.Describe()), ("thread", InputDesktop.ThreadDesktopName() ?? "?"));
         return cap;
@@ -450,7 +450,7 @@ public sealed class HostStreamer : IHostStreamer, IDisposable
 
     private static CaptureOptions Options(DisplayInfo d) => new()
     {
-        StructSize = 16,
+        StructSize = (uint)Unsafe.SizeOf<CaptureOptions>(),
         AdapterIndex = d.Output.AdapterIndex,
         OutputIndex = d.Output.OutputIndex,
         ConvertNv12 = 0
@@ -471,13 +471,14 @@ public sealed class HostStreamer : IHostStreamer, IDisposable
 
     /// <summary>Transient non-data conditions that Graphics Capture reports during startup,
     /// mode changes and secure-desktop transitions. They are retried rather than treated as fatal.</summary>
-    internal static bool IsTransient(int r) => r == -4 || r == -3 || r == -7;
+    internal static bool IsTransient(int r) =>
+        r == Native.RD_E_ACCESS_DENIED || r == Native.RD_E_ACCESS_LOST || r == Native.RD_E_DEVICE;
 
     private unsafe nint CreateEncoder(nint cap)
     {
         // With GopFrames 600, scheduled keyframes fall 20 s apart at 30 fps. Forced keyframes come
         // in between.
-        var opt = new EncoderOptions { StructSize = 24, BitrateKbps = _kbps, Fps = (uint)MaxFps, GopFrames = 600, PreferHardware = _preferHw ? 1u : 0u };
+        var opt = new EncoderOptions { StructSize = (uint)sizeof(EncoderOptions), BitrateKbps = _kbps, Fps = (uint)MaxFps, GopFrames = 600, PreferHardware = _preferHw ? 1u : 0u };
         int r = Native.EncoderCreate(cap, in opt, out nint enc);
         if (r != 0) throw new InvalidOperationException("H.264 kodlayıcı kurulamadı: " + Native.LastError());
 
@@ -503,7 +504,7 @@ public sealed class HostStreamer : IHostStreamer, IDisposable
             fixed (byte* p = buf) r = Native.EncoderGetOutput(enc, p, (uint)buf.Length, ref f);
             // The output did not fit. The buffer is regrown to twice the reported size and the
             // same output is fetched again. Example: a 5 MiB frame gets a 10 MiB buffer.
-            if (r == -5) { buf = new byte[(int)f.Size * 2]; continue; }
+            if (r == Native.RD_E_BUFFER_TOO_SMALL) { buf = new byte[(int)f.Size * 2]; continue; }
             if (r != 0) return; // no more output
 
             Interlocked.Increment(ref FramesEncoded);

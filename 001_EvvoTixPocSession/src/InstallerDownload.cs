@@ -200,7 +200,7 @@ public sealed class InstallerDownload
     private static string PageHtml(UpdateManifest? p)
     {
         static string H(string x) => Net.WebUtility.HtmlEncode(x);
-        const string btn = "/beltaro/BELTARO-Installer.exe";
+        const string btn = PagePath + "/" + FileName;
         var details = p is null
             ? "<p><b>Şu an yayınlanmış yükleyici yok.</b></p>"
             : $"<p><a class=\"btn\" href=\"{btn}\">BELTARO Yükleyici'yi indir</a> &nbsp; <small>{H(p.Version)} · {p.SetupSize/1024.0/1024.0:0.0} MB</small></p>";

@@ -203,7 +203,7 @@ public sealed partial class LazyClipboardLink : IDisposable
     {
         // Nothing is sent when clipboard sharing is off, the peer lacks the lazy protocol, or the
         // list is empty or over 10,000 items; false is returned instead.
-        if (!_ch.ClipboardAllowed || !_ch.PeerHasLazyClipboard || items.Count == 0 || items.Count > 10_000)
+        if (!_ch.ClipboardAllowed || !_ch.PeerHasLazyClipboard || items.Count == 0 || items.Count > ClipboardSync.MaxItems)
             return false;
         int id;
         lock (_gate)

@@ -165,7 +165,7 @@ public sealed partial class SignalingServer : IAsyncDisposable
                 .ToList();
         List<ServerStatus.ErrorItem> errors;
         lock (_recentErrors) errors = _recentErrors.Reverse().ToList();
-        return new ServerStatus.Snapshot(1, version, StartedAt,
+        return new ServerStatus.Snapshot(ServerStatus.Schema, version, StartedAt,
             (long)(now - StartedAt).TotalSeconds, Connections, Volatile.Read(ref ActiveRelays),
             devices, sessions, requests, errors, now, Interlocked.Read(ref TotalRelayedBytes));
     }
@@ -179,7 +179,7 @@ public sealed partial class SignalingServer : IAsyncDisposable
         if (d.Role != "host" || d.Revoked) return null;
         var o = offers.FirstOrDefault(x => x.Device == d.Id);
         bool online = _online.TryGetValue(d.Id, out var c)
-            && c.Caps.Contains("upd1");
+            && c.Caps.Contains(UpdatePush.Cap);
         var maint = _updates.MaintenanceOf(d.Id);
         // An ack counts when there is no current offer, when it names the current offer, or when
         // it named no offer at all.
@@ -201,7 +201,8 @@ public sealed partial class SignalingServer : IAsyncDisposable
         a.Length > 0 && b.Length > 0 && Tls.FixedEquals(a, b);
 
     private readonly object _gate = new();
-    private readonly SemaphoreSlim _updateSlots = new(2, 2);
+    private readonly SemaphoreSlim _updateSlots =
+        new(UpdateProtocol.MaxConcurrentDownloads, UpdateProtocol.MaxConcurrentDownloads);
     private readonly ConcurrentDictionary<string, ServerStatus.UpdateInfo> _updateState = new();
     private readonly ConcurrentDictionary<string, Online> _online = new();
     private readonly ConcurrentDictionary<string, Online> _console = new();
@@ -1344,8 +1345,7 @@ public sealed partial class SignalingServer : IAsyncDisposable
                     if (anonymousIp == null)
                         _updateState[who] = new ServerStatus.UpdateInfo(installedNow, "downloading", pub.Manifest.Version,
                             offset, file.Length, offset, started, started);
-                    // 61440 bytes (60 KiB) per update chunk frame.
-                    var buf = new byte[61440];
+                    var buf = new byte[UpdateProtocol.ChunkSize];
                     long sent = offset;
                     int n;
                     while ((n = await file.ReadAsync(buf, ct).ConfigureAwait(false)) > 0)
@@ -1499,7 +1499,7 @@ public sealed partial class SignalingServer : IAsyncDisposable
     private async Task PushPendingAsync(Online o)
     {
         // Console connections and hosts without upd1 are never pushed to.
-        if (o.IsConsole || !o.Caps.Contains("upd1")) return;
+        if (o.IsConsole || !o.Caps.Contains(UpdatePush.Cap)) return;
         string id = o.Device.Id;
         var offer = _updates.OfferFor(id);
         var pub = _updates.Current();
@@ -1511,7 +1511,7 @@ public sealed partial class SignalingServer : IAsyncDisposable
                 // this host is withdrawn with update-cancel. A host never pushed to gets nothing.
                 if (_pushed.TryRemove(id, out var previous))
                 {
-                    await o.Stream.WriteJsonAsync(new { type = "update-cancel", offer = previous }).ConfigureAwait(false);
+                    await o.Stream.WriteJsonAsync(new { type = UpdatePush.CancelType, offer = previous }).ConfigureAwait(false);
                     Security.Add("update.cancel_sent", "server", id, NameOf(id), pub?.Manifest.Version,
                         "bilgisayara iptal bildirildi");
                 }
@@ -1532,7 +1532,7 @@ public sealed partial class SignalingServer : IAsyncDisposable
             string mode = UpdatePush.ModeText(offer.Mode);
             await o.Stream.WriteJsonAsync(new
             {
-                type = "update-offer",
+                type = UpdatePush.OfferType,
                 offer = offer.Id,
                 mode,
                 critical = offer.Critical,

@@ -162,9 +162,9 @@ public sealed class StunResponder : IAsyncDisposable
             ushort l = BinaryPrimitives.ReadUInt16BigEndian(resp.Slice(o + 2));
             if (t == AttrXorMappedAddress && l >= 8)
             {
-                // 0x2112 undoes the XOR with the upper half of the magic cookie that BuildResponse
+                // XORing with the upper half of the magic cookie again undoes what BuildResponse
                 // applied to the port.
-                int port = BinaryPrimitives.ReadUInt16BigEndian(resp.Slice(o + 6)) ^ 0x2112;
+                int port = BinaryPrimitives.ReadUInt16BigEndian(resp.Slice(o + 6)) ^ (int)(MagicCookie >> 16);
                 int fam = resp[o + 5];
                 // Any family value other than 1 is treated as IPv6.
                 int size = fam == 1 ? 4 : 16;

@@ -64,7 +64,7 @@ public static class LockPipeProtocol
                 return length == 0;
             case LockMsg.Input:
             case LockMsg.ElevatedInput:
-                return length == 16;
+                return length == InputEvent.Size;
             case LockMsg.Video:
                 // A video body must carry at least one byte of data after the 13-byte header, so
                 // exactly 13 is rejected.
