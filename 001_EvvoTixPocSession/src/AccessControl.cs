@@ -67,11 +67,11 @@ public sealed class AccessControl
                     // The return value is true, and Version moves on, only when entries are
                     // actually discarded; a missing file with an already empty policy counts as
                     // unchanged.
-                    var hadFile = _entries.Count > 0;
+                    var hadEntries = _entries.Count > 0;
                     _entries = new(StringComparer.Ordinal);
                     _loadedStamp = DateTime.MinValue; _loadedLength = -1;
-                    if (hadFile) Interlocked.Increment(ref _version);
-                    return hadFile;
+                    if (hadEntries) Interlocked.Increment(ref _version);
+                    return hadEntries;
                 }
                 stamp = fi.LastWriteTimeUtc;
                 length = fi.Length;

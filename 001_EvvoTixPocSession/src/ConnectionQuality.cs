@@ -45,8 +45,8 @@ public static class ConnectionQuality
         bool hold = nowUtc < shownUntil;
         // Because the comparison is level > dismissed, it relies on the enum order placing worse
         // levels higher; dismissing Poor still lets Lost reopen the balloon.
-        bool notAgainst = level is QualityLevel.Poor or QualityLevel.Lost
+        bool worseThanDismissed = level is QualityLevel.Poor or QualityLevel.Lost
                           && (dismissed is null || level > dismissed);
-        return hold || notAgainst;
+        return hold || worseThanDismissed;
     }
 }

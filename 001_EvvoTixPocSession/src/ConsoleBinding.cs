@@ -46,15 +46,15 @@ public sealed record ConsoleBinding(string DeviceId, string DeviceCert, string C
             if (DeviceCert.Length > 8192 || ConsoleCert.Length > 8192) return null;
             using var deviceCert = X509CertificateLoader.LoadCertificate(Convert.FromBase64String(DeviceCert));
             using var consoleCert = X509CertificateLoader.LoadCertificate(Convert.FromBase64String(ConsoleCert));
-            var expectedDevice = DeviceIdentity.FingerprintOf(deviceCert);
+            var deviceFp = DeviceIdentity.FingerprintOf(deviceCert);
             var consoleFp = DeviceIdentity.FingerprintOf(consoleCert);
             // The device fingerprint is computed from the embedded certificate, not taken from the
             // payload. A console certificate equal to the device's own certificate is refused.
-            if (!Tls.FixedEquals(expectedDevice, expectedDeviceFingerprint) || Tls.FixedEquals(expectedDevice, consoleFp))
+            if (!Tls.FixedEquals(deviceFp, expectedDeviceFingerprint) || Tls.FixedEquals(deviceFp, consoleFp))
                 return null;
             // The statement is rebuilt from the verified fingerprints and the carried DeviceId, so
             // tampering with any of these breaks both signatures.
-            var st = Statement(serverFingerprint, DeviceId, expectedDevice, consoleFp);
+            var st = Statement(serverFingerprint, DeviceId, deviceFp, consoleFp);
             using var deviceKey = deviceCert.GetECDsaPublicKey();
             using var consoleKey = consoleCert.GetECDsaPublicKey();
             // Only ECDsa keys are accepted; a certificate with any other key type yields null.

@@ -99,7 +99,7 @@ public sealed partial class LazyClipboardLink : IDisposable
     static int s_transfer;
 
     /// <summary>Taşıyan tarafta ilerleme (gönderilen, toplam).</summary>
-    public IProgress<(long Recv, long Total)>? ServeProgress { get; set; }
+    public IProgress<(long Sent, long Total)>? ServeProgress { get; set; }
 
     public Func<bool>? FilesAllowed { get; set; }
 

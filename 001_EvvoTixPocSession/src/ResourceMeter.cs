@@ -48,7 +48,7 @@ public sealed partial class ResourceMeter : IDisposable
         // Total processor time is summed over every core, so it is divided by the core count to
         // give a share of the whole machine: 400 ms of CPU in 1000 ms on 8 cores reads as 5
         // percent. A zero interval yields 0 rather than dividing by zero.
-        double cpuMs = wallMs > 0 ? (cpu - _lastCpu).TotalMilliseconds / wallMs / Environment.ProcessorCount * 100 : 0;
+        double cpuPercent = wallMs > 0 ? (cpu - _lastCpu).TotalMilliseconds / wallMs / Environment.ProcessorCount * 100 : 0;
         _lastCpu = cpu; _lastTicks = now;
 
         // -1 marks a GPU engine as unmeasured; it stays -1 when the counter never opened or this
@@ -57,7 +57,7 @@ public sealed partial class ResourceMeter : IDisposable
         if (_gpuOk && PdhCollectQueryData(_query) == 0)
             ReadGpu(out g3, out ge, out gd, out gc);
 
-        return new Sample(cpuMs, g3, ge, gd, gc);
+        return new Sample(cpuPercent, g3, ge, gd, gc);
     }
 
     private unsafe void ReadGpu(out double g3, out double ge, out double gd, out double gc)

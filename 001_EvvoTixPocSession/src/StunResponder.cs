@@ -112,10 +112,10 @@ public sealed class StunResponder : IAsyncDisposable
         var software = "EvvoTix"u8;
         // Attribute values are padded to a 4-byte boundary while the length field keeps the
         // unpadded size: "EvvoTix" is 10 bytes, written with length 10 and occupying 12.
-        int midLen = software.Length + 3 & ~3; // padding dahil
+        int softwareLen = software.Length + 3 & ~3; // padding dahil
         // For an IPv4 caller this is 12 + 16 + 8 = 36 attribute bytes, giving a 56-byte message;
         // for IPv6 it is 24 + 16 + 8 = 48 attribute bytes, giving a 68-byte message.
-        int totalAttrs = (4 + xorMappedLen) + (4 + midLen) + (4 + 4); // FINGERPRINT = 8
+        int totalAttrs = (4 + xorMappedLen) + (4 + softwareLen) + (4 + 4); // FINGERPRINT = 8
         var msg = new byte[20 + totalAttrs];
         BinaryPrimitives.WriteUInt16BigEndian(msg, BindingSuccess);
         BinaryPrimitives.WriteUInt16BigEndian(msg.AsSpan(2), (ushort)totalAttrs);
@@ -137,7 +137,7 @@ public sealed class StunResponder : IAsyncDisposable
         BinaryPrimitives.WriteUInt16BigEndian(msg.AsSpan(o), AttrSoftware);
         BinaryPrimitives.WriteUInt16BigEndian(msg.AsSpan(o + 2), (ushort)software.Length);
         software.CopyTo(msg.AsSpan(o + 4));
-        o += 4 + midLen;
+        o += 4 + softwareLen;
 
         // FINGERPRINT: CRC32 of the message before this attribute, XOR 0x5354554E.
         // The header length already counts the FINGERPRINT attribute.

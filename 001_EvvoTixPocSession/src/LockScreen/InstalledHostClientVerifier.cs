@@ -8,8 +8,8 @@ namespace EvvoTix.Poc.Session.LockScreen;
 /// </summary>
 public sealed class InstalledHostClientVerifier : IAgentRequestClientVerifier
 {
-    private readonly string expectedHostExe;
-    public InstalledHostClientVerifier(string expectedHostExe) => this.expectedHostExe = expectedHostExe;
+    private readonly string _expectedHostExe;
+    public InstalledHostClientVerifier(string expectedHostExe) => _expectedHostExe = expectedHostExe;
 
     public (int ClientSession, string? Error) Verify(NamedPipeServerStream server)
     {
@@ -26,7 +26,7 @@ public sealed class InstalledHostClientVerifier : IAgentRequestClientVerifier
             return (-1, "istemci süreç yolu okunamadı");
         // Both paths are normalised and compared case-insensitively, as Windows paths are, so
         // differing forms of the same path still match.
-        if (!string.Equals(Path.GetFullPath(path), Path.GetFullPath(expectedHostExe), StringComparison.OrdinalIgnoreCase))
+        if (!string.Equals(Path.GetFullPath(path), Path.GetFullPath(_expectedHostExe), StringComparison.OrdinalIgnoreCase))
             return (-1, "istemci kurulu Remote Host değil");
         return (session, null);
     }

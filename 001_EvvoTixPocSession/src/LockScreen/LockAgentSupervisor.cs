@@ -22,8 +22,8 @@ public sealed class LockAgentSupervisor : IDisposable
         _isLocked = isLocked;
         _log = log;
         _maxStarts = maxStarts;
-        this._now = now ?? (() => DateTime.UtcNow);
-        _wanted = uacWanted ?? (static _ => false);
+        _now = now ?? (() => DateTime.UtcNow);
+        _uacWanted = uacWanted ?? (static _ => false);
     }
 
     /// <summary>Çalışan aracı süreci var mı.</summary>
@@ -63,15 +63,15 @@ public sealed class LockAgentSupervisor : IDisposable
             // A null lock state from the query is treated as unlocked; session 0 or below means no
             // active console, so neither lock nor UAC applies.
             bool locked = active && _isLocked(s) == true;
-            bool uac = active && _wanted(s);
+            bool uac = active && _uacWanted(s);
             bool wanted = locked || uac;
             // A helper started for the lock screen must be replaced before it can stream a prompt
             // outside the lock screen, because UAC mode is fixed at launch.
-            bool uacNeedsCredentials = uac && !locked && !_procUac;
+            bool switchToUac = uac && !locked && !_procUac;
 
             // Aracı çıktıysa, oturum değiştiyse, artık gerekmiyorsa veya UAC kipine geçilecekse kapatılır.
             if (_proc is { } live &&
-                (live.HasExited || _procSession != s || !wanted || uacNeedsCredentials)
+                (live.HasExited || _procSession != s || !wanted || switchToUac)
                )
             {
                 if (!live.HasExited)
@@ -181,7 +181,7 @@ public sealed class LockAgentSupervisor : IDisposable
     private readonly Func<DateTime> _now;
     private readonly DiagLog? _log;
     private readonly int _maxStarts;
-    private readonly Func<int, bool> _wanted;
+    private readonly Func<int, bool> _uacWanted;
     private readonly object _gate = new();
     private IAgentProcess? _proc;
     private int _procSession = -1;

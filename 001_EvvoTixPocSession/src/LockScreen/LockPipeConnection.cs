@@ -54,12 +54,12 @@ public sealed class LockPipeConnection : IAsyncDisposable
 
     /// <summary>Tampon dolana kadar okur; <c>allowEof</c> iken hiç veri gelmeden kapanan akış için false döner,
     /// aksi hâlde yarıda kalan okuma hata verir.</summary>
-    private async Task<bool> ReadExactAsync(byte[] token, bool allowEof, CancellationToken ct)
+    private async Task<bool> ReadExactAsync(byte[] buffer, bool allowEof, CancellationToken ct)
     {
         int offset = 0;
-        while (offset < token.Length)
+        while (offset < buffer.Length)
         {
-            int n = await _s.ReadAsync(token.AsMemory(offset), ct).ConfigureAwait(false);
+            int n = await _s.ReadAsync(buffer.AsMemory(offset), ct).ConfigureAwait(false);
             if (n == 0)
             {
                 // A clean close is recognised only at a frame boundary; a close partway through a

@@ -81,28 +81,28 @@ public static class UpdateRestart
     /// </summary>
     public sealed class Marker
     {
-        private readonly string dir;
-        private readonly TimeProvider clock;
+        private readonly string _dir;
+        private readonly TimeProvider _clock;
 
         public Marker(string dir, TimeProvider clock)
         {
-            this.dir = dir;
-            this.clock = clock;
+            _dir = dir;
+            _clock = clock;
         }
         public const string FileName = "update-restart.txt";
-        private string PathOf => Path.Combine(dir, FileName);
+        private string PathOf => Path.Combine(_dir, FileName);
 
         /// <summary>
         /// "&lt;unix-sn&gt; &lt;kilit-mi&gt;" yazar.
         /// </summary>
         public void Write(bool lockIfNotReconnected)
         {
-            Directory.CreateDirectory(dir);
+            Directory.CreateDirectory(_dir);
             var p = PathOf;
             // Invariant culture keeps the seconds free of group separators, so Take can parse them
             // with NumberStyles.None. Example: "1700000000 1".
             File.WriteAllText(p,
-                $"{clock.GetUtcNow().ToUnixTimeSeconds().ToString(CultureInfo.InvariantCulture)} {(lockIfNotReconnected ? 1 : 0)}");
+                $"{_clock.GetUtcNow().ToUnixTimeSeconds().ToString(CultureInfo.InvariantCulture)} {(lockIfNotReconnected ? 1 : 0)}");
         }
 
         /// <summary>
@@ -119,7 +119,7 @@ public static class UpdateRestart
                 File.Delete(PathOf);
                 if (t.Length != 2 || !long.TryParse(t[0], NumberStyles.None, CultureInfo.InvariantCulture, out long unix))
                     return null;
-                var age = clock.GetUtcNow() - DateTimeOffset.FromUnixTimeSeconds(unix);
+                var age = _clock.GetUtcNow() - DateTimeOffset.FromUnixTimeSeconds(unix);
                 // Up to 30 seconds in the future is tolerated for clock skew; older than Validity
                 // (10 minutes) counts as stale.
                 if (age < TimeSpan.FromSeconds(-30) || age > Validity) // saat kayması da bayat sayılır

@@ -23,9 +23,9 @@ public static class UpdateProtocol
 /// <summary>Güncellemeyi sunucudan alan kaynak.</summary>
 public sealed class ServerUpdateSource : IUpdateSource
 {
-    private readonly ClientConfig config; private readonly DeviceIdentity me;
+    private readonly ClientConfig _config; private readonly DeviceIdentity _me;
     public ServerUpdateSource(ClientConfig config, DeviceIdentity me, string? preferredAddress = null)
-    { this.config = config; this.me = me; this.preferredAddress = preferredAddress; }
+    { _config = config; _me = me; _preferredAddress = preferredAddress; }
 
     public string AllowedPrefix => UpdateProtocol.UrlPrefix;
     public string? Installed { get; init; }
@@ -74,17 +74,17 @@ public sealed class ServerUpdateSource : IUpdateSource
     }
 
     /// <summary>Önce denenecek sunucu adresi.</summary>
-    private string? preferredAddress;
+    private string? _preferredAddress;
 
     /// <summary>Önce tercih edilen sunucuyu, sonra diğerlerini dener.</summary>
     private async Task<FrameStream> OpenAsync(object first, CancellationToken ct)
     {
         // The preferred address is used first only if it is in the configured list; otherwise the
         // configured order is kept as is.
-        IEnumerable<string> order = preferredAddress != null && config.Addresses.Contains(preferredAddress)
-            ? new[] { preferredAddress }.Concat(config.Addresses.Where(a => a != preferredAddress))
-            : config.Addresses;
-        var (ssl, _) = await ServerClient.OpenAsync(order, config.ServerFingerprint, me, ct).ConfigureAwait(false);
+        IEnumerable<string> order = _preferredAddress != null && _config.Addresses.Contains(_preferredAddress)
+            ? new[] { _preferredAddress }.Concat(_config.Addresses.Where(a => a != _preferredAddress))
+            : _config.Addresses;
+        var (ssl, _) = await ServerClient.OpenAsync(order, _config.ServerFingerprint, _me, ct).ConfigureAwait(false);
         var fs = new FrameStream(ssl);
         // If sending the first message fails, the stream is disposed here because the caller never
         // receives it.
