@@ -499,8 +499,6 @@ public sealed class HostStreamer : IHostStreamer, IDisposable
         {
             EncodedFrame f = new() { StructSize = (uint)sizeof(EncodedFrame) };
             int r;
-            ulong id;
-            byte[] data;
             fixed (byte* p = buf) r = Native.EncoderGetOutput(enc, p, (uint)buf.Length, ref f);
             // The output did not fit. The buffer is regrown to twice the reported size and the
             // same output is fetched again. Example: a 5 MiB frame gets a 10 MiB buffer.
@@ -514,14 +512,14 @@ public sealed class HostStreamer : IHostStreamer, IDisposable
 
             // A shared FrameIds takes precedence over the local counter, keeping ids unique across
             // streamers that share it.
-            id = _ids?.Next() ?? ++frameId;
+            var id = _ids?.Next() ?? ++frameId;
             // Copy the payload out. The send runs asynchronously while buf is overwritten by the
             // next EncoderGetOutput in this loop.
-            data = buf.AsSpan(0, (int)f.Size).ToArray();
+            var data = buf.AsSpan(0, (int)f.Size).ToArray();
             // Counted before the send starts, and SendAsync's finally always decrements it. The
             // in-flight count therefore covers queued sends too, and it balances on failure.
             Interlocked.Increment(ref _inFlight);
-            Interlocked.Add(ref BytesSent, (long)f.Size);
+            Interlocked.Add(ref BytesSent, f.Size);
             _ = SendAsync(id, (long)f.TimestampUs, f.Keyframe != 0, (float)f.EncodeMs, data);
         }
     }

@@ -98,10 +98,9 @@ public static class UpdateRestart
         public void Write(bool lockIfNotReconnected)
         {
             Directory.CreateDirectory(_dir);
-            var p = PathOf;
             // Invariant culture keeps the seconds free of group separators, so Take can parse them
             // with NumberStyles.None. Example: "1700000000 1".
-            File.WriteAllText(p,
+            File.WriteAllText(PathOf,
                 $"{_clock.GetUtcNow().ToUnixTimeSeconds().ToString(CultureInfo.InvariantCulture)} {(lockIfNotReconnected ? 1 : 0)}");
         }
 
