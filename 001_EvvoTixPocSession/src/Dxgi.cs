@@ -9,7 +9,7 @@ public struct CaptureOptions
     public uint StructSize;
     public uint AdapterIndex;
     public uint OutputIndex;
-    public uint ConvertNv12; // 1 — выдавать NV12, 0 — BGRA
+    public uint ConvertNv12; // 1 — output NV12, 0 — BGRA
 }
 
 /// <summary>
@@ -19,8 +19,8 @@ public struct CaptureInfo
 {
     public uint StructSize;
     public uint Method;
-    public uint Width, Height;  // текущие размеры выхода
-    public uint DxgiFormat;     // DXGI_FORMAT последнего кадра
+    public uint Width, Height;  // current size of the output
+    public uint DxgiFormat;     // DXGI_FORMAT of the last frame
     public uint ConvertEnabled;
     public uint Reserved0;
     public uint Reserved1;
@@ -56,6 +56,6 @@ public unsafe struct OutputInfo
     /// <c>DXGI_MODE_ROTATION</c>: 1 — identity, 2 — 90°, 3 — 180°, 4 — 270°.
     public uint Rotation;
     public uint AttachedToDesktop;
-    /// <c>DXGI_OUTPUT_DESC.DeviceName</c> — 64 байта.
+    /// <c>DXGI_OUTPUT_DESC.DeviceName</c> — 64 bytes.
     public fixed byte DeviceName[64];
 }

@@ -12,7 +12,7 @@ public enum PasteOffer
 }
 
 /// <summary>
-/// Ленивый источник содержимого буфера обмена.
+/// Lazy source of clipboard contents.
 /// </summary>
 public interface ILazyClipSource
 {

@@ -11,7 +11,7 @@ namespace EvvoTix.Poc.Session;
 /// It binds the controller's OBSERVED fingerprint to this host's OBSERVED one, so an
 /// attacker who relays traffic cannot make both ends display the same number.
 ///
-/// Method: both fingerprints are uppercase hex, so ordinal comparison is total and
+/// Method: both fingerprints are lowercase hex, so ordinal comparison is total and
 /// gives one canonical order without folding. SHA-256 over a domain-separation tag
 /// plus the two fingerprints in that order; the top 64 bits reduced mod 10^8 and
 /// printed as eight digits. The pair is keyed by canonical order rather than role,

@@ -147,7 +147,7 @@ public sealed partial class ServerClient : IAsyncDisposable
     public event Action<string>? Disconnected;
     public event Action<JsonElement>? UpdatePushed;
 
-    /// <summary>Session ids the source has withdrawn this client's admission to.</summary>
+    /// <summary>Fingerprints of the sources whose access to this client was withdrawn.</summary>
     public event Action<string[]>? SessionRevoked;
 
     /// <summary>Whether the server permits file transfer for this incoming session; a

@@ -144,7 +144,7 @@ public sealed class StunResponder : IAsyncDisposable
         BinaryPrimitives.WriteUInt16BigEndian(msg.AsSpan(o), AttrFingerprint);
         BinaryPrimitives.WriteUInt16BigEndian(msg.AsSpan(o + 2), 4);
         // The CRC covers everything before the FINGERPRINT attribute, but it is computed after the
-        // header length (line 112) already includes the FINGERPRINT bytes, so the header must not
+        // header length written above already includes the FINGERPRINT bytes, so the header must not
         // be changed once this has run.
         uint crc = Crc32(msg.AsSpan(0, o)) ^ 0x5354554E;
         BinaryPrimitives.WriteUInt32BigEndian(msg.AsSpan(o + 4), crc);

@@ -8,8 +8,8 @@ using System.Threading.Channels;
 namespace EvvoTix.Poc.Session.Ice;
 
 /// <summary>
-/// Один WebRTC-пир: ICE-агент + один data-channel "rdx", по которому пойдёт наш
-/// фреймовый протокол. Используется с обеих сторон.
+/// One WebRTC peer: an ICE agent plus one data channel "rdx" that carries our frame
+/// protocol. Used on both sides.
 /// </summary>
 public sealed partial class IceLink : IAsyncDisposable
 {
@@ -20,9 +20,9 @@ public sealed partial class IceLink : IAsyncDisposable
     public const string ChannelLabel = "rdx";
 
     /// <summary>
-    /// libdatachannel отдаёт события в собственных нативных тредах, поэтому
-    /// обработчики — статические методы с [UnmanagedCallersOnly], а контекст
-    /// находится по целочисленному id.
+    /// libdatachannel raises its events on its own native threads, so the
+    /// handlers are static [UnmanagedCallersOnly] methods and find their context
+    /// by the integer id.
     /// </summary>
     private static readonly ConcurrentDictionary<int, IceLink> s_pcs = new();
     /// <summary>
@@ -40,13 +40,13 @@ public sealed partial class IceLink : IAsyncDisposable
     /// queue has been drained.
     /// </summary>
     private readonly object _gate = new();
-    // Кандидаты, пришедшие раньше, чем remote description.
+    // Candidates that arrived before the remote description.
     private readonly List<(string Cand, string? Mid)> _pendingCandidates = [];
     private bool _remoteSet;
 
     private readonly TaskCompletionSource<DataChannelStream> _channel =
         new(TaskCreationOptions.RunContinuationsAsynchronously);
-    // Фатал: безнадёжный ICE, закрытый или упавший пир.
+    // Fatal: ICE gave up, or the peer closed or failed.
     private readonly TaskCompletionSource _failed =
         new(TaskCreationOptions.RunContinuationsAsynchronously);
     /// <summary>
@@ -62,11 +62,11 @@ public sealed partial class IceLink : IAsyncDisposable
     public int LocalCandidates;
     public int RemoteCandidates;
 
-    /// <summary>Состояние WebRTC-пира. Выставляет обработчик libdatachannel-пира.</summary>
+    /// <summary>State of the WebRTC peer, set by the libdatachannel peer handler.</summary>
     internal RtcNative.State State { get; private set; }
 
     /// <summary>
-    /// Срабатывает на каждую смену состояния пира.
+    /// Raised on every state change of the peer.
     /// </summary>
     internal event Action<RtcNative.State>? StateChanged;
 
@@ -79,7 +79,7 @@ public sealed partial class IceLink : IAsyncDisposable
         _send = send;
     }
 
-    /// <summary>Строка в неуправляемой памяти, UTF-8 с нулём в конце.</summary>
+    /// <summary>A string in unmanaged memory, UTF-8 with a terminating zero.</summary>
     private static nint Utf8(string s)
     {
         // The explicit "\0" makes the buffer null-terminated; the caller owns the HGlobal block
@@ -92,10 +92,10 @@ public sealed partial class IceLink : IAsyncDisposable
 
     internal static void Forget(DataChannelStream s) => s_dcs.TryRemove(s.Id, out _);
 
-    // --- публичный API --------------------------------------------------------
+    // --- public API ------------------------------------------------------------
 
     /// <summary>
-    /// Принести SDP/кандидата с другой стороны.
+    /// Takes an SDP or a candidate from the other side.
     /// </summary>
     public void HandleSignal(IceSignal s)
     {
@@ -110,10 +110,10 @@ public sealed partial class IceLink : IAsyncDisposable
             case "sdp" when s.Sdp is not null && s.Type is "offer" or "answer":
                 if (RtcNative.SetRemoteDescription(_pc, s.Sdp, s.Type) < 0)
                 {
-                    _failed.TrySetResult(); // SDP мусорный/несовместимый — фатал
+                    _failed.TrySetResult(); // garbage or incompatible SDP is fatal
                     break;
                 }
-                // Кандидаты, пришедшие, пока мы ждали remote description.
+                // Candidates that arrived while we waited for the remote description.
                 List<(string Cand, string? Mid)> pending;
                 // The pending list is copied and cleared under the lock, but AddRemote runs
                 // outside it so native calls never hold _gate.
@@ -136,7 +136,7 @@ public sealed partial class IceLink : IAsyncDisposable
                     if (!_remoteSet)
                     {
                         // Past 64 queued candidates, further early ones are silently dropped.
-                        if (_pendingCandidates.Count < 64) // кап: чужой пир не должен набить память
+                        if (_pendingCandidates.Count < 64) // cap: a foreign peer must not fill our memory
                             _pendingCandidates.Add((s.Cand, s.Mid));
                         break;
                     }
@@ -152,7 +152,7 @@ public sealed partial class IceLink : IAsyncDisposable
     private void AddRemote(string cand, string? mid)
     {
         // Over 512 characters the candidate is skipped and not counted.
-        if (cand.Length > 512) // чужой пир: не шлём в нативку мегабайтные строки
+        if (cand.Length > 512) // foreign peer: no megabyte strings into native code
             return;
         // Only candidates the native side accepts (result >= 0) count toward RemoteCandidates.
         if (RtcNative.AddRemoteCandidate(_pc, cand, mid) >= 0)
@@ -160,7 +160,7 @@ public sealed partial class IceLink : IAsyncDisposable
     }
 
     /// <summary>
-    /// Дождаться открытия data-channel либо фатала WebRTC-пира.
+    /// Waits until the data channel opens or the WebRTC peer fails.
     /// </summary>
     public async Task<DataChannelStream?> WaitOpenAsync(TimeSpan timeout, CancellationToken ct)
     {
@@ -172,13 +172,13 @@ public sealed partial class IceLink : IAsyncDisposable
             _channel.Task,
             _failed.Task,
             Task.Delay(Timeout.Infinite, t.Token)).ConfigureAwait(false);
-        // Отмена снаружи — исключение; таймаут или фатал — null.
+        // Outside cancellation throws; a timeout or a fatal state gives null.
         ct.ThrowIfCancellationRequested();
         // Result cannot block here, because the channel task has already completed.
         return done == _channel.Task ? _channel.Task.Result : null;
     }
 
-    /// <summary>"local ↔ remote" из libdatachannel — для логов.</summary>
+    /// <summary>"local ↔ remote" from libdatachannel, for the logs.</summary>
     public unsafe string? SelectedPair()
     {
         // Each endpoint string gets 256 bytes of stack buffer; if the native call fails, null is
@@ -190,10 +190,10 @@ public sealed partial class IceLink : IAsyncDisposable
         return RtcNative.Str(local) + " ↔ " + RtcNative.Str(remote);
     }
 
-    // --- кандидат-фильтр ------------------------------------------------------
+    // --- candidate filter ------------------------------------------------------
 
     /// <summary>
-    /// Убрать из SDP строки кандидатов, которые не проходят CandidateFilter.
+    /// Removes from the SDP the candidate lines that do not pass CandidateFilter.
     /// </summary>
     private string FilterSdp(string sdp)
     {
@@ -207,8 +207,8 @@ public sealed partial class IceLink : IAsyncDisposable
     }
 
     /// <summary>
-    /// Зеркалит UDP host-кандидата в srflx с публичным адресом: тот же порт,
-    /// raddr/rport — исходный хост. null — если кандидат не подходит.
+    /// Mirrors a UDP host candidate as srflx with the public address: the same port,
+    /// raddr/rport the original host. null if the candidate does not qualify.
     /// </summary>
     internal static string? MirrorCandidate(string cand, System.Net.IPAddress pub)
     {
@@ -229,7 +229,7 @@ public sealed partial class IceLink : IAsyncDisposable
         return $"candidate:{f[0]["candidate:".Length..]}p {f[1]} UDP {prio} {pub} {f[5]} typ srflx raddr {f[4]} rport {f[5]}";
     }
 
-    // --- нативные callback-и --------------------------------------------------
+    // --- native callbacks ------------------------------------------------------
 
     [UnmanagedCallersOnly(CallConvs = [typeof(CallConvCdecl)])]
     private static unsafe void OnLocalDescription(int pc, byte* sdp, byte* type, void* ptr)
@@ -241,7 +241,7 @@ public sealed partial class IceLink : IAsyncDisposable
             if (s_pcs.TryGetValue(pc, out var self) && RtcNative.Str(sdp) is {} s && RtcNative.Str(type) is {} t)
                 self._send(new IceSignal("sdp", t, self.FilterSdp(s), null, null));
         }
-        // Исключение из [UnmanagedCallersOnly] роняет процесс: гасим все.
+        // An exception out of [UnmanagedCallersOnly] kills the process: all are swallowed.
         catch
         {
         }
@@ -259,10 +259,10 @@ public sealed partial class IceLink : IAsyncDisposable
                 || self._opt.CandidateFilter(c.StartsWith("a=") ? c[2..] : c)) // "a=candidate:..."
             {
                 // Counts only the real local candidates that pass the filter and are sent.
-                Interlocked.Increment(ref self.LocalCandidates); // зеркало не считаем
+                Interlocked.Increment(ref self.LocalCandidates); // the mirror is not counted
                 self._send(new IceSignal("cand", null, null, c, m));
             }
-            // Зеркальный srflx с публичным адресом, если он задан.
+            // A mirrored srflx with the public address, if one is set.
             if (self._opt.PublicAddress is { } pub && MirrorCandidate(c, pub) is { } mirror
                 && (self._opt.CandidateFilter is null || self._opt.CandidateFilter(mirror)))
                 self._send(new IceSignal("cand", null, null, mirror, m));
@@ -297,10 +297,10 @@ public sealed partial class IceLink : IAsyncDisposable
         {
             if (!s_pcs.TryGetValue(pc, out var self))
             {
-                RtcNative.Delete(dc); // пира уже нет — канал никому не нужен
+                RtcNative.Delete(dc); // the peer is gone, so nobody needs the channel
                 return;
             }
-            // Второй канал от чужого пира поверх основного — закрыть сразу, не ждать Dispose.
+            // A second channel from a foreign peer on top of the main one is closed at once, not at Dispose.
             if (self._channel.Task.IsCompleted)
             {
                 RtcNative.Close(dc);
@@ -332,7 +332,7 @@ public sealed partial class IceLink : IAsyncDisposable
         try
         {
             if (s_dcs.TryGetValue(id, out var s))
-                s.SignalClosed(); // ошибка канала = закрытие канала
+                s.SignalClosed(); // a channel error counts as the channel closing
         }
         catch
         {
@@ -359,12 +359,12 @@ public sealed partial class IceLink : IAsyncDisposable
     {
         if (Interlocked.Exchange(ref _disposed, 1) != 0)
             return ValueTask.CompletedTask;
-        _failed.TrySetResult(); // разбудить ожидающего в WaitOpenAsync
+        _failed.TrySetResult(); // wakes the waiter in WaitOpenAsync
         s_pcs.TryRemove(_pc, out _);
         if (_channel.Task.IsCompletedSuccessfully)
             _channel.Task.Result.Dispose();
         int pc = _pc;
-        return new ValueTask(Task.Run(() => // Close+Delete могут блокироваться — не держим вызывающий тред
+        return new ValueTask(Task.Run(() => // Close+Delete may block, so the calling thread is not held
         {
             RtcNative.ClosePeerConnection(pc);
             RtcNative.DeletePeerConnection(pc);

@@ -5,8 +5,8 @@ using System.Runtime.InteropServices;
 namespace EvvoTix.Poc.Session.Ice;
 
 /// <summary>
-/// C-API для libdatachannel: один WebRTC peer поверх нашей SDP/ICE-сигналки,
-/// один data-channel в нём.
+/// The libdatachannel C API: one WebRTC peer over our own SDP/ICE signalling,
+/// with one data channel in it.
 /// </summary>
 internal static partial class RtcNative
 {
@@ -16,13 +16,13 @@ internal static partial class RtcNative
     /// </summary>
     private const string Lib = "datachannel";
 
-    // ---- состояние модуля -----------------------------------------------------
+    // ---- module state ---------------------------------------------------------
 
     private static int s_state;
     private static string? s_error;
 
     /// <summary>
-    /// Приёмник сообщений лога libdatachannel (см. <see cref="OnLog"/>).
+    /// Receives libdatachannel's log messages (see <see cref="OnLog"/>).
     /// </summary>
     public static Action<string>? Log;
 
@@ -57,7 +57,7 @@ internal static partial class RtcNative
     }
 
     /// <summary>
-    /// Состояние PeerConnection.
+    /// PeerConnection state.
     /// </summary>
     public enum State
     {
@@ -77,7 +77,7 @@ internal static partial class RtcNative
     public struct Configuration
     {
         /// <summary>
-        /// Массив указателей на UTF-8-строки ICE-серверов.
+        /// Array of pointers to the ICE servers' UTF-8 strings.
         /// </summary>
         public nint IceServers;
 
@@ -188,10 +188,10 @@ internal static partial class RtcNative
     [LibraryImport(Lib, EntryPoint = "rtcDelete")]
     public static partial int Delete(int id);
 
-    // ---- вызовы со строками (UTF-8) -----------------------------------------
+    // ---- calls taking strings (UTF-8) ---------------------------------------
 
     /// <summary>
-    /// <c>rtcSetRemoteDescription</c>; <c>sdp</c> / <c>type</c> передаются как UTF-8 с нулём в конце.
+    /// <c>rtcSetRemoteDescription</c>; <c>sdp</c> / <c>type</c> are passed as UTF-8 with a terminating zero.
     /// </summary>
     [LibraryImport(Lib, EntryPoint = "rtcSetRemoteDescription", StringMarshalling = StringMarshalling.Utf8)]
     internal static partial int SetRemoteDescription(int pc, string sdp, string type);

@@ -1,14 +1,14 @@
 namespace EvvoTix.Poc.Session.LockScreen;
 
 /// <summary>
-/// Message types of the lock pipe (<c>[u32 length][u8 type][payload]</c>, LE).
+/// Message types of the lock pipe; the frame layout is in <see cref="LockPipeProtocol"/>.
 /// </summary>
 public enum LockMsg : byte
 {
-    // ---- Host → Agent ----
-    /// <summary>First message on every connection: proves the host is awake.</summary>
+    /// <summary>Agent → host, first message on every connection: the agent's session id and pid.</summary>
     Hello = 0x01,
 
+    // ---- Host → Agent ----
     /// <summary>Request to start recording the current desktop.</summary>
     Start = 0x02,
 
@@ -32,7 +32,7 @@ public enum LockMsg : byte
     /// <summary>Clean shutdown notification; the peer drains and exits.</summary>
     Bye = 0x08,
 
-    /// <summary>Desktop notification.</summary>
+    /// <summary>Agent → host desktop notification.</summary>
     Desktop = 0x09,
 
     /// <summary>
