@@ -181,9 +181,9 @@ internal sealed class InstallerForm : Form
 
             _status.Text = T("BELTARO " + m.Version + " indiriliyor…", "Downloading BELTARO " + m.Version + "…");
             _bar.Visible = true;
-            // The bar's Maximum is 1000, so a fraction is scaled by 1000 and clamped; for example
-            // 0.4567 gives 456, and values outside 0..1 stop at the ends.
-            Progress<double> progress = new(x => _bar.Value = Math.Clamp((int)(x * 1000), 0, 1000));
+            // A fraction is scaled by the bar's Maximum (1000) and clamped; for example 0.4567
+            // gives 456, and values outside 0..1 stop at the ends.
+            Progress<double> progress = new(x => _bar.Value = Math.Clamp((int)(x * _bar.Maximum), 0, _bar.Maximum));
             InstallerCore.Result r = await download(progress, _cts.Token);
             _bar.Visible = false;
             _status.Text = T("BELTARO " + r.Version + " doğrulandı. Kurulum açılıyor (yönetici onayı istenecek)…",
@@ -192,14 +192,14 @@ internal sealed class InstallerForm : Form
             // The start time is moved back one minute so log files written just before or at
             // launch still count as this run when logs are collected after a failed setup.
             DateTime setupStarted = DateTime.UtcNow.AddMinutes(-1);
-            int code2 = await core.RunSetupAsync(m, r.SetupPath, _cts.Token);
+            int exitCode = await core.RunSetupAsync(m, r.SetupPath, _cts.Token);
             // Logs are sent only when setup returns a nonzero exit code; a success skips the
             // upload and leaves the count at zero.
-            int logsSent = code2 == 0 ? 0 : await InstallerCore.SendSetupLogsAsync(setupStarted, null, _cts.Token);
-            _status.Text = code2 == 0
+            int logsSent = exitCode == 0 ? 0 : await InstallerCore.SendSetupLogsAsync(setupStarted, null, _cts.Token);
+            _status.Text = exitCode == 0
                 ? T("BELTARO " + r.Version + " kuruldu.", "BELTARO " + r.Version + " installed.")
-                : T($"Kurulum tamamlanmadı (çıkış {code2}). Önceki durum korunur.{(logsSent > 0 ? " Kurulum günlüğü Server'a gönderildi." : "")}",
-                    $"Setup did not complete (exit {code2}). The previous state is kept.{(logsSent > 0 ? " The setup log was sent to the Server." : "")}");
+                : T($"Kurulum tamamlanmadı (çıkış {exitCode}). Önceki durum korunur.{(logsSent > 0 ? " Kurulum günlüğü Server'a gönderildi." : "")}",
+                    $"Setup did not complete (exit {exitCode}). The previous state is kept.{(logsSent > 0 ? " The setup log was sent to the Server." : "")}");
             // After a finished run, whether setup succeeded or failed, the button turns into
             // Close; the click handler checks _done first.
             _done = true;
